@@ -1,0 +1,24 @@
+namespace PDFToolkit.Models;
+
+/// <summary>
+/// The kind of edit applied to a placed signature.
+/// </summary>
+public enum SignatureActionType
+{
+    Place,
+    Move,
+    Resize,
+    Rotate,
+    Delete,
+    ColorChange,
+    Duplicate
+}
+
+public enum SignatureColor
+{
+    Black,
+    DarkBlue,
+    RoyalBlue,
+    Blue,
+    Red
+}

@@ -1,0 +1,12 @@
+namespace PDFToolkit.ViewModels;
+
+/// <summary>The canned permission bundles, plus "Custom" for when the checkboxes don't match any of them.</summary>
+public enum SecurityPreset
+{
+    /// <summary>
+    /// Custom means the checkboxes match neither bundle.
+    /// </summary>
+    LockDown,
+    ReadAndPrint,
+    Custom
+}
