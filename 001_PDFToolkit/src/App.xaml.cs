@@ -104,7 +104,8 @@ public partial class App : Application
         }
         catch { }
 
-        License = new LicensingService();
+        // PDFTOOLKIT_LICENSE_URL points the client at another server (unset keeps the default).
+        License = new LicensingService(Environment.GetEnvironmentVariable("PDFTOOLKIT_LICENSE_URL"));
 
         // Revalidate once at startup, capped at 5s so a dead network
         // doesn't delay launch.
@@ -127,10 +128,13 @@ public partial class App : Application
         // Ask for activation when there is no usable license.
         var status = License.Status;
         if (status == LicenseStatus.Expired
-            || status == LicenseStatus.NotActivated || status == LicenseStatus.Revoked)
+            || status == LicenseStatus.Trial || status == LicenseStatus.Reset)
         {
             var activation = new ActivationWindow();
+            // Closing the only window would otherwise end the app before Home is shown.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             activation.ShowDialog();
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
         }
 
         try

@@ -19,7 +19,7 @@ public static class LicensePresenter
     {
         // Active is handled first because its wording depends on offline days and expiry; the
         // other statuses map straight to a fixed view.
-        if (l.Status == LicenseStatus.Active)
+        if (l.Status == LicenseStatus.Activated)
         {
             // An empty or missing edition shows as "Licensed".
             var edition = l.Certificate?.Edition is { Length: > 0 } e ? e : "Licensed";
@@ -46,16 +46,16 @@ public static class LicensePresenter
             LicenseStatus.Expired =>
                 new View("#F87171", "License expired", "Free mode", "Renew"),
 
-            LicenseStatus.Suspended =>
+            LicenseStatus.Disabled =>
                 new View("#F87171", "License suspended", "Contact support", "Check again"),
 
-            LicenseStatus.Banned =>
+            LicenseStatus.Blocked =>
                 new View("#F87171", "Device blocked", "Contact support", "Check again"),
 
-            LicenseStatus.Deactivated =>
+            LicenseStatus.Reset =>
                 new View("#FBBF24", "Device released", "Enter your key again", "Activate"),
 
-            LicenseStatus.Cached =>
+            LicenseStatus.NeedsReactivation =>
                 new View("#FBBF24", "Verification needed",
                          l.IsOffline ? "Connect to the internet" : "Re-activate", "Check again"),
 

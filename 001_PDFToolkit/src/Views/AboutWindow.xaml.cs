@@ -146,7 +146,7 @@ public partial class AboutWindow : Window
         // The license counts as active only when the status is Valid and a certificate is also
         // present. Every other combination falls through to the trial/state panel and the switch
         // below.
-        var licensed = lic.Status == LicenseStatus.Valid && cert is not null;
+        var licensed = lic.Status == LicenseStatus.Activated && cert is not null;
 
         // The offline note is reset to hidden on every pass. Only the licensed branch turns it
         // back on, so it cannot linger after the state changes.
@@ -155,7 +155,7 @@ public partial class AboutWindow : Window
         TrialPanel.Visibility = licensed ? Visibility.Collapsed : Visibility.Visible;
 
         // Suspended and Blocked hide the activate button — they point you to support instead.
-        ActivateBtn.Visibility = lic.Status is LicenseStatus.Suspended or LicenseStatus.DeviceBlocked
+        ActivateBtn.Visibility = lic.Status is LicenseStatus.Disabled or LicenseStatus.Blocked
             ? Visibility.Collapsed
             : Visibility.Visible;
 
@@ -240,7 +240,7 @@ public partial class AboutWindow : Window
 
         switch (lic.Status)
         {
-            case LicenseStatus.Suspended:
+            case LicenseStatus.Disabled:
                 SetTone("License suspended", "This license was disabled by the administrator. Please contact support.",
                     PackIconKind.ShieldOff, 0xDC2626, 0xFDECEC, 0x991B1B, "Suspended");
                 break;
@@ -252,16 +252,16 @@ public partial class AboutWindow : Window
                 // is hidden for them.
                 ActivateText.Text = "Enter a renewed license";
                 break;
-            case LicenseStatus.DeviceBlocked:
+            case LicenseStatus.Blocked:
                 SetTone("Device blocked", "This computer was blocked from the license by the administrator. Please contact support.",
                     PackIconKind.MonitorLockOutline, 0xDC2626, 0xFDECEC, 0x991B1B, "Blocked");
                 break;
-            case LicenseStatus.DeviceReleased:
+            case LicenseStatus.Reset:
                 SetTone("Device released", "This computer was released from your license. Enter your key again to re-activate it.",
                     PackIconKind.ShieldRefresh, 0xD97706, 0xFEF3C7, 0x92400E, "Not active");
                 ActivateText.Text = "Activate again";
                 break;
-            case LicenseStatus.OfflineExpired:
+            case LicenseStatus.NeedsReactivation:
                 SetTone(
                     "Verification needed",
                     lic.IsOffline
@@ -270,7 +270,7 @@ public partial class AboutWindow : Window
                     PackIconKind.ShieldRefresh, 0xD97706, 0xFEF3C7, 0x92400E, "Not verified");
                 ActivateText.Text = "Enter license key";
                 break;
-            case LicenseStatus.InvalidKey:
+            case LicenseStatus.Invalid:
                 SetTone("Activation needed", "The license key isn't recognised. Check the key or contact support.",
                     PackIconKind.ShieldRefresh, 0xD97706, 0xFEF3C7, 0x92400E, "Not active");
                 ActivateText.Text = "Enter license key";

@@ -31,3 +31,22 @@ public class ActivationResponse
     /// </summary>
     public bool IsSuccess => Status == "activated" || Status == "ok";
 }
+
+public class ValidationResponse
+{
+    [JsonPropertyName("valid")] public bool Valid { get; set; }
+    [JsonPropertyName("reason")] public string? Reason { get; set; }
+    [JsonPropertyName("forceCheck")] public bool ForceCheck { get; set; }
+    [JsonPropertyName("expireDate")] public DateTime? ExpireDate { get; set; }
+    [JsonPropertyName("maxSeats")] public int? MaxSeats { get; set; }
+}
+
+public class DeactivationResponse
+{
+    [JsonPropertyName("status")] public string Status { get; set; } = string.Empty;
+    [JsonPropertyName("message")] public string? Message { get; set; }
+    /// <summary>
+    /// Only "deactivated" and "ok" count as success.
+    /// </summary>
+    public bool IsSuccess => Status == "deactivated" || Status == "ok";
+}

@@ -23,6 +23,25 @@ public partial class FingerprintService
 
     private string? _cached;
 
+#pragma warning disable CA1416
+    /// <summary>
+    /// The stored ID, or null when the file is missing or unreadable; never throws.
+    /// </summary>
+    private static string? ReadStored()
+    {
+        try
+        {
+            if (!File.Exists(DeviceIdPath))
+                return null;
+            return Encoding.UTF8.GetString(
+                ProtectedData.Unprotect(File.ReadAllBytes(DeviceIdPath), Entropy, DataProtectionScope.LocalMachine));
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
     public string GetFingerprint()
     {
         // The ID is computed once per instance; later calls return the same string even if the

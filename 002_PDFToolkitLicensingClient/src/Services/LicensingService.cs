@@ -144,7 +144,7 @@ public class LicensingService : IDisposable
         var current = _certificate!;
         var reply = await _apiClient.ValidateAsync(Heartbeat(current.LicenseKey), ct).ConfigureAwait(false);
 
-        if (reply.Outcome != ServerOutcome.Ok)
+        if (reply.Outcome != ServerOutcome.Answered)
         {
             // Works offline on the certificate we already hold.
             IsOffline = true;
@@ -204,7 +204,7 @@ public class LicensingService : IDisposable
             IsOffline = found.Outcome == ServerOutcome.Unreachable;
             // Only these server statuses adopt the returned key. Any other status leaves the
             // machine in trial.
-            if (found is { Outcome: ServerOutcome.Ok, Body.Found: true } f 
+            if (found is { Outcome: ServerOutcome.Answered, Body.Found: true } f 
                 && !string.IsNullOrEmpty(f.Body.LicenseKey)
                 && f.Body.Status is "activated" or "expired" or "disabled" or "blocked")
             {
@@ -219,7 +219,7 @@ public class LicensingService : IDisposable
 
         var reply = await _apiClient.ValidateAsync(Heartbeat(key), ct).ConfigureAwait(false);
 
-        if (reply.Outcome != ServerOutcome.Ok) 
+        if (reply.Outcome != ServerOutcome.Answered) 
         {
             IsOffline = true;
             // A None status is lifted to Trial. An existing Expired or Blocked status is kept
@@ -256,7 +256,7 @@ public class LicensingService : IDisposable
             LicenseKey = key, Fingerprint = fp, AppVersion = AppVersion 
         }, ct).ConfigureAwait(false);
 
-        if (reply.Outcome != ServerOutcome.Ok || !reply.Body!.IsSuccess || reply.Body.CertificateData is null)
+        if (reply.Outcome != ServerOutcome.Answered || !reply.Body!.IsSuccess || reply.Body.CertificateData is null)
             return false;
 
         // The certificate is verified before it is accepted. A reply with a bad signature never
@@ -386,7 +386,7 @@ public class LicensingService : IDisposable
 
         // A transport failure becomes an "error" response with the reason "network", so callers
         // always get an ActivationResponse.
-        if (reply.Outcome != ServerOutcome.Ok)
+        if (reply.Outcome != ServerOutcome.Answered)
             return new ActivationResponse { Status = "error", Reason = "network", ServerMessage = reply.Error };
 
         var response = reply.Body!;
@@ -562,4 +562,19 @@ public class LicensingService : IDisposable
         _timer?.Dispose();
         _apiClient.Dispose();
     }
+}
+
+public enum LicenseStatus
+{
+    /// <summary>Not known yet; lifted to Trial once the server has answered.</summary>
+    None,
+    Activated,
+    Trial,
+    Disabled,
+    Reset,
+    Expired,
+    TrialExpired,
+    NeedsReactivation,
+    Invalid,
+    Blocked
 }
