@@ -16,6 +16,7 @@ public enum SignatureActionType
 
 public enum SignatureColor
 {
+    Original,
     Black,
     DarkBlue,
     RoyalBlue,

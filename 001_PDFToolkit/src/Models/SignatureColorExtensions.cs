@@ -12,6 +12,7 @@ namespace PDFToolkit.Models
         /// </summary>
         public static Color ToColor(this SignatureColor color) => color switch
         {
+            SignatureColor.Original => Color.FromRgb(0, 0, 0),
             SignatureColor.Black => Color.FromRgb(0, 0, 0),
             SignatureColor.DarkBlue => Color.FromRgb(0, 0, 139),
             SignatureColor.RoyalBlue => Color.FromRgb(65, 105, 225),
@@ -36,6 +37,7 @@ namespace PDFToolkit.Models
         /// </summary>
         public static string ToDisplayName(this SignatureColor color) => color switch
         {
+            SignatureColor.Original => "Original",
             SignatureColor.Black => "Black",
             SignatureColor.DarkBlue => "Dark Blue",
             SignatureColor.RoyalBlue => "Royal Blue",

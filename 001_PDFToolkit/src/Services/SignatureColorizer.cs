@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Media;
 using PDFToolkit.Models;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace PDFToolkit.Services;
 

@@ -44,6 +44,7 @@ public partial class SignatureToolViewModel : ObservableObject, IFileDropTarget
     private int _currentPageNumber = 1;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PageIndicator))]
     private int _totalPages;
 
     [ObservableProperty]
@@ -868,6 +869,8 @@ public partial class SignatureToolViewModel : ObservableObject, IFileDropTarget
 
         var item = _clipboard.Clone(false);
         item.PageNumber = CurrentPageNumber;
+        var (pw, ph) = PageSizePts(item.PageNumber);
+        item.NormalizedHeight = item.NormalizedWidth * pw / (item.ImageAspect * ph);
         // The nudge applies only when pasting onto the page the copy came from. On another page
         // the same position is reused unchanged.
         if (_clipboard.PageNumber == CurrentPageNumber)

@@ -100,7 +100,7 @@ namespace PDFToolkit.Views.Splitter
         {
             var image = new Image
             {
-                Source = ViewModel.GetColored(sig.ImageId, sig.Color).Bitmap,
+                Source = ViewModel.GetColored(sig.ImageId, sig.Color).Image,
                 Stretch = System.Windows.Media.Stretch.Fill,
                 IsHitTestVisible = false
             };
@@ -289,7 +289,7 @@ namespace PDFToolkit.Views.Splitter
             Canvas.SetTop(ctrl, center.Y - height / 2);
             _moved = true;
 
-            double pageWidthPts = ViewModel.PageSizePts(ViewModel.CurrentPageNumber).W;
+            double pageWidthPts = ViewModel.PageSizePts(ViewModel.CurrentPageNumber).Width;
             // Converts displayed width to millimetres: fraction of page times page width in
             // points, /72 for inches, *25.4. Example: 150 of 600 px on a 595 pt page gives about
             // 52 mm.
