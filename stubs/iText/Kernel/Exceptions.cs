@@ -5,8 +5,6 @@ namespace iText.Kernel.Exceptions;
 public class PdfException : Exception
 {
     public PdfException(string message) : base(message) { }
-
-    public PdfException(string message, Exception innerException) : base(message, innerException) { }
 }
 
 /// <summary>The file needs a password (user password, or the owner password for stamping).</summary>
