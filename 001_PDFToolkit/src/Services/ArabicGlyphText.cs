@@ -21,6 +21,26 @@ namespace PDFToolkit.Services
             (c >= '\uFE70' && c <= '\uFEFF');   // Arabic Presentation Forms-B
 
         /// <summary>
+        /// The text of one render event, glyph group by glyph group: a group of two or more
+        /// characters holding Arabic goes through <see cref="Visual"/>, any other group is kept.
+        /// Without per-glyph infos the event's own text is returned. Never null.
+        /// </summary>
+        public static string Of(TextRenderInfo info)
+        {
+            var glyphs = info.GetCharacterRenderInfos();
+            if (glyphs == null || glyphs.Count == 0)
+                return info.GetText() ?? string.Empty;
+
+            var text = new System.Text.StringBuilder();
+            foreach (var glyph in glyphs)
+            {
+                var t = glyph.GetText() ?? string.Empty;
+                text.Append(t.Length >= 2 && t.Any(IsArabic) ? Visual(t) : t);
+            }
+            return text.ToString();
+        }
+
+        /// <summary>
         /// Visual -> logical for one glyph group: a two-character lam+alef
         /// group always comes out as alef followed by lam, anything else is
         /// simply reversed.

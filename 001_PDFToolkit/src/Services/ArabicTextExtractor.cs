@@ -82,8 +82,7 @@ public class ArabicTextExtractor : ITextExtractionStrategy
         // rectangle given in PDF user space.
         var filter = new iText.Kernel.Pdf.Canvas.Parser.Filter.TextRegionEventFilter(rect);
         var filtered = new FilteredTextEventListener(extractor, filter);
-        PdfTextExtractor.GetTextFromPage(page, filtered);
-        return extractor.GetResultantText();
+        return PdfTextExtractor.GetTextFromPage(page, filtered);
     }
 
     /// <summary>

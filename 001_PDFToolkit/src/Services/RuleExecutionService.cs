@@ -209,8 +209,8 @@ public class RuleExecutionService
                     // extraction goes straight to the region fallback below.
                     if (tag.X2 > 0 && tag.Y2 > 0)
                     {
-                        // Rectangle-based extraction — NO inversion here;
-                        // tag coordinates are already in iText Y-up space from the picker.
+                        // Rectangle-based extraction — NO inversion here; tag coordinates are
+                        // top-left-origin page fractions, which the render service maps to PDF space.
                         var rectText = _pdfRender.GetTextFromRectangleNormalized(pdfPath, pageNum, tag.X1, tag.Y1, tag.X2, tag.Y2, false);
                         if (!string.IsNullOrWhiteSpace(rectText))
                         {
