@@ -20,6 +20,7 @@ public static class ToolLauncher
 
     public static Window CreateWindow(ToolType tool) => tool switch
     {
+        ToolType.Sign => new Splitter.SignatureToolWindow(),
         _ => Home ?? new HomeWindow()
     };
 
