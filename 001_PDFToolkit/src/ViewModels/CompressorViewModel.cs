@@ -245,8 +245,7 @@ public partial class CompressorViewModel : ObservableObject, IFileDropTarget
                 item.DetailText = string.Join(" · ", notes);
             }
 
-            if (!LicenseGuard.IsLicensed && Files.Any(f => f.Status == CompressFileStatus.Done))
-                BuildSummary();
+            BuildSummary();
         }
         finally
         {

@@ -168,7 +168,7 @@ public partial class OrganizerViewModel : ObservableObject, IFileDropTarget
                 }
 
                 for (int i = 0; i < existing.PageCount; i++)
-                    added.Add(new OrganizerPage(existing, i + 1, existing.Sizes[i].Width, existing.Sizes[i].Height));
+                    added.Add(new OrganizerPage(existing, i + 1, existing.Sizes[i].W, existing.Sizes[i].H));
             }
             catch (iText.Kernel.Exceptions.BadPasswordException)
             {

@@ -20,6 +20,7 @@ public static class ToolLauncher
 
     public static Window CreateWindow(ToolType tool) => tool switch
     {
+        ToolType.Compress => new Splitter.CompressorWindow(),
         _ => Home ?? new HomeWindow()
     };
 

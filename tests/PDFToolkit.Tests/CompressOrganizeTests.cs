@@ -1,0 +1,83 @@
+using iText.Kernel.Exceptions;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PDFToolkit.Services;
+
+namespace PDFToolkit.Tests;
+
+public class CompressOrganizeTests
+{
+    [Fact]
+    public void ReadPageSizesGivesDisplaySizes()
+    {
+        using var doc = new PdfDocument();
+        var plain = doc.AddPage();
+        plain.Width = XUnit.FromPoint(600); plain.Height = XUnit.FromPoint(800);
+        var turned = doc.AddPage();
+        turned.Width = XUnit.FromPoint(600); turned.Height = XUnit.FromPoint(800);
+        turned.Rotate = 90;
+        var cropped = doc.AddPage();
+        cropped.Width = XUnit.FromPoint(600); cropped.Height = XUnit.FromPoint(800);
+        cropped.CropBox = new PdfRectangle(new XPoint(50, 100), new XPoint(350, 500));
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+
+        var sizes = PdfOrganizerService.ReadPageSizes(ms.ToArray());
+
+        Assert.Equal(new List<(double, double)> { (600, 800), (800, 600), (300, 400) }, sizes);
+    }
+
+    [Fact]
+    public void ReadPageSizesRefusesAPasswordFile()
+    {
+        using var doc = new PdfDocument();
+        doc.AddPage();
+        doc.SecuritySettings.UserPassword = "user";
+        doc.SecuritySettings.OwnerPassword = "owner";
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+
+        Assert.Throws<BadPasswordException>(() => PdfOrganizerService.ReadPageSizes(ms.ToArray()));
+    }
+
+    [Theory]
+    [InlineData(CompressionLevel.Maximum, 100, 55)]
+    [InlineData(CompressionLevel.Recommended, 150, 72)]
+    [InlineData(CompressionLevel.HighQuality, 220, 85)]
+    public void CompressionSettingsForMapsEachLevel(CompressionLevel level, int dpi, int quality)
+    {
+        var s = CompressionSettings.For(level);
+        Assert.Equal(dpi, s.TargetDpi);
+        Assert.Equal(quality, s.JpegQuality);
+        Assert.Equal(1.5, s.DownsampleThreshold);
+    }
+
+    [Fact]
+    public async Task CancelledSaveReportsCancelledAndWritesNothing()
+    {
+        var dir = Directory.CreateTempSubdirectory("pdft-org").FullName;
+        var source = Path.Combine(dir, "a.pdf");
+        using (var doc = new PdfDocument())
+        {
+            doc.AddPage();
+            doc.AddPage();
+            doc.Save(source);
+        }
+        var output = Path.Combine(dir, "out.pdf");
+        var service = new PdfOrganizerService();
+        var entries = new List<OrganizerEntry> { new(source, 1, 0, 0, 0), new(source, 2, 0, 0, 0) };
+
+        // The first page's progress report cancels the save.
+        var r = await service.SaveAsync(entries, output, new SyncProgress(_ => service.Cancel()));
+
+        Assert.False(r.Success);
+        Assert.Equal("Cancelled.", r.Error);
+        Assert.Equal(new[] { source }, Directory.GetFiles(dir));
+    }
+
+    /// <summary>Reports on the calling thread, unlike Progress&lt;T&gt;.</summary>
+    private sealed class SyncProgress(Action<int> report) : IProgress<int>
+    {
+        public void Report(int value) => report(value);
+    }
+}
