@@ -5,24 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace PDFToolkit.Models
 {
     /// <summary>
-    /// Whether each kept group goes to one file or is split one file per page.
-    /// </summary>
-    public enum GroupingOutput
-    {
-        OneFile,
-        OnePerPage
-    }
-
-    /// <summary>
-    /// Order of the groups: as they come from the rules, or by name.
-    /// </summary>
-    public enum GroupingSort
-    {
-        AsInRules,
-        Alphabetical
-    }
-
-    /// <summary>
     /// "Group &amp; filter" — gathers the split segments by the value of one tag and lets the user
     /// choose which values to include.
     /// </summary>
@@ -37,13 +19,13 @@ namespace PDFToolkit.Models
         private string _field = string.Empty;
 
         /// <summary>
-        /// Defaults to OneFile, the first enum member.
+        /// Defaults to FilePerValue, the first enum member.
         /// </summary>
         [ObservableProperty]
         private GroupingOutput _output;
 
         /// <summary>
-        /// Defaults to AsInRules, the first enum member.
+        /// Defaults to OriginalOrder, the first enum member.
         /// </summary>
         [ObservableProperty]
         private GroupingSort _sort;

@@ -3,7 +3,7 @@ namespace PDFToolkit.Services;
 public class GroupingReport
 {
     public string Field { get; set; } = string.Empty;
-    public List<(string FileName, int Count, int PageCount)> Groups { get; } = new();
+    public List<(string Name, int Documents, int Pages)> Groups { get; } = new();
     public int Excluded { get; set; }
     public int UnknownSkipped { get; set; }
     /// <summary>

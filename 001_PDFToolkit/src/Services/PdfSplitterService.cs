@@ -654,7 +654,7 @@ namespace PDFToolkit.Services
             var takenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             // Progress covers payslip documents, not groups.
-            int total = Math.Max(1, plan.Groups.Sum(g => options.Output == GroupingOutput.OneZip ? 1 : g.Items.Count));
+            int total = Math.Max(1, plan.Groups.Sum(g => options.Output == GroupingOutput.FilePerValue ? 1 : g.Items.Count));
             int done = 0;
 
             foreach (var group in plan.Groups)
@@ -668,7 +668,7 @@ namespace PDFToolkit.Services
                 for (int n = 2; !takenNames.Add(unique); n++)
                     unique = $"{groupName} ({n})";
 
-                if (options.Output == GroupingOutput.OneZip)
+                if (options.Output == GroupingOutput.FilePerValue)
                 {
                     // All of the group's pages go into one combined PDF.
                     var pages = group.Items.SelectMany(i => Enumerable.Range(i.StartPage, i.EndPage - i.StartPage + 1)).ToList();

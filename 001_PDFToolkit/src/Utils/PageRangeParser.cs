@@ -31,7 +31,7 @@ public static class PageRangeParser
                 // Bounds are checked before order, so a reversed range that is out of bounds
                 // reports the bounds error first.
                 if (start < 1 || end > totalPages)
-                    return (pages, $"Page {Math.Max(start, end)} exceeds document ({totalPages} pages).");
+                    return (pages, $"Page {(start < 1 ? start : end)} exceeds document ({totalPages} pages).");
                 if (start > end)
                     return (pages, $"Invalid range: '{raw}' — start > end.");
                 for (int p = start; p <= end; p++)

@@ -254,8 +254,8 @@ namespace PDFToolkit.ViewModels
             }
 
             BulkResultMessage = skipped > 0
-                ? PDFToolkit.Services.Localization.Loc.Lfmt("✓ Added {0} · skipped {1} duplicates", added, skipped)
-                : PDFToolkit.Services.Localization.Loc.Lfmt("✓ Added {0} employees", added);
+                ? PDFToolkit.Services.Localization.Loc.T("✓ Added {0} · skipped {1} duplicates", added, skipped)
+                : PDFToolkit.Services.Localization.Loc.T("✓ Added {0} employees", added);
             // The input box is cleared only after a successful parse. When nothing parses, the
             // text is kept so the user can correct it.
             BulkInputText = string.Empty;

@@ -78,6 +78,7 @@ namespace PDFToolkit.ViewModels
         private ObservableCollection<RuleDefinition> _rules = new();
 
         [ObservableProperty]
+        [NotifyCanExecuteChangedFor(nameof(EditSelectedRuleCommand))]
         private RuleDefinition? _selectedRule;
 
         [ObservableProperty]
@@ -421,8 +422,11 @@ namespace PDFToolkit.ViewModels
                     else
                     {
                         var r = await _pdfSplitter.SplitPdfAsync(
-                            SelectedPdfPath, OutputFolderPath, null, null, EnableOCR, progress,
-                            rule: SelectedRule);
+                            SelectedPdfPath, OutputFolderPath,
+                            UseRules ? null : Keyword,
+                            UseRules ? null : RegexPattern,
+                            EnableOCR, progress,
+                            rule: UseRules ? SelectedRule : null);
                         results = new List<SplitResult> { r };
                     }
                 }
@@ -472,7 +476,7 @@ namespace PDFToolkit.ViewModels
                     // largest come first so the 12-line cap keeps the biggest.
                     var groups = grouped.SelectMany(r => r.Grouping!.Groups)
                         .GroupBy(g => g.Name)
-                        .Select(g => (g.Key, docs: g.Sum(x => x.docs), pages: g.Sum(x => x.pages)))
+                        .Select(g => (g.Key, docs: g.Sum(x => x.Documents), pages: g.Sum(x => x.Pages)))
                         .OrderByDescending(g => g.docs)
                         .ToList();
                     int docs = grouped.Sum(r => r.DocumentCount);

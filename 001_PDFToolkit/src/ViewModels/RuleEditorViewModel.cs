@@ -40,9 +40,15 @@ namespace PDFToolkit.ViewModels
         public string SampleFileName => !string.IsNullOrWhiteSpace(SamplePdfPath) ? System.IO.Path.GetFileName(SamplePdfPath) : "No sample PDF";
 
         [ObservableProperty]
+        [NotifyCanExecuteChangedFor(nameof(GoToFirstPageCommand))]
+        [NotifyCanExecuteChangedFor(nameof(GoToPreviousPageCommand))]
+        [NotifyCanExecuteChangedFor(nameof(GoToNextPageCommand))]
+        [NotifyCanExecuteChangedFor(nameof(GoToLastPageCommand))]
         private int _currentPageNumber = 1;
 
         [ObservableProperty]
+        [NotifyCanExecuteChangedFor(nameof(GoToNextPageCommand))]
+        [NotifyCanExecuteChangedFor(nameof(GoToLastPageCommand))]
         private int _totalPages = 0;
 
         [ObservableProperty]
@@ -134,6 +140,13 @@ namespace PDFToolkit.ViewModels
             Rule.Tags.CollectionChanged += (s, e) => RefreshGroupFields();
             Rule.Macros.CollectionChanged += (s, e) => RefreshGroupFields();
             RefreshGroupFields();
+
+            // A move, add or removal changes whether the selected tag can move up or down.
+            Rule.Tags.CollectionChanged += (s, e) =>
+            {
+                MoveTagUpCommand.NotifyCanExecuteChanged();
+                MoveTagDownCommand.NotifyCanExecuteChanged();
+            };
 
             // Editing the group count or filtering should redraw the preview live
             Rule.Grouping.PropertyChanged += (_, _) => UpdateGroupPreview();
@@ -326,8 +339,8 @@ namespace PDFToolkit.ViewModels
                     Count = g.Items.Count,
                     IsUnknown = g.IsUnknown
                 });
-            // FilesPerOutputFolder writes files; every other output mode is summarised as folders.
-            var kind = Rule.Grouping.Output == GroupOutput.FilesPerOutputFolder ? "file" : "folder";
+            // FilePerValue writes files; every other output mode is summarised as folders.
+            var kind = Rule.Grouping.Output == GroupingOutput.FilePerValue ? "file" : "folder";
             // Documents dropped by the include filter and those without a value both count as left
             // out. For example, 2 excluded plus 1 unknown shows "3 document(s) left out".
             var left = plan.Excluded + plan.UnknownSkipped;
@@ -703,8 +716,8 @@ namespace PDFToolkit.ViewModels
                     // The box's vertical centre picks the fallback third. For example, y1 = 0.4
                     // and y2 = 0.6 give a centre of 0.5, which is the middle third.
                     double centerY = (y1 + y2) / 2.0;
-                    var region = centerY < 0.33 ? PageRegion.TopThird :
-                                 centerY < 0.66 ? PageRegion.MiddleThird : PageRegion.BottomThird;
+                    var region = centerY < 0.33 ? PageRegion.Top :
+                                 centerY < 0.66 ? PageRegion.Middle : PageRegion.Bottom;
                     text = _pdfRenderer.GetTextFromRegion(SamplePdfPath, CurrentPageNumber, region);
                 }
 

@@ -275,7 +275,7 @@ namespace PDFToolkit.ViewModels
             if (SelectedGroup != null)
             {
                 // Exact copy of the group rule
-                var copy = SelectedGroup.Clone(resetIdentity: true);
+                var copy = SelectedGroup.Clone(newId: true);
                 _groupStorage.SaveGroup(copy);
                 Groups.Add(copy);
                 RebuildItems(copy);

@@ -1,5 +1,6 @@
 using System.Windows;
 using PDFToolkit.Models;
+using PDFToolkit.ViewModels;
 
 namespace PDFToolkit.Views;
 
@@ -20,6 +21,9 @@ public static class ToolLauncher
 
     public static Window CreateWindow(ToolType tool) => tool switch
     {
+        ToolType.Split => new MainWindow { DataContext = new MainViewModel() },
+        ToolType.ExtractPages => new MainWindow { DataContext = new MainViewModel { UsePageExtract = true } },
+        ToolType.Ocr => new MainWindow { DataContext = new MainViewModel { EnableOCR = true } },
         _ => Home ?? new HomeWindow()
     };
 

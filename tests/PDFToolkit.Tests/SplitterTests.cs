@@ -1,0 +1,93 @@
+using PDFToolkit.Models;
+using PDFToolkit.Services;
+using PDFToolkit.Utils;
+
+namespace PDFToolkit.Tests;
+
+public class SplitterTests
+{
+    private static SplitPoint Doc(int from, int to, string branch) =>
+        new() { StartPage = from, EndPage = to, TagValues = new() { ["Branch"] = branch } };
+
+    [Fact]
+    public void GroupingPlansGroupsAndNamesTheirOutputs()
+    {
+        var splits = new List<SplitPoint>
+        {
+            Doc(1, 2, "Riyadh"), Doc(3, 3, "JEDDAH"), Doc(4, 4, "Riyadh"), Doc(5, 5, ""), Doc(6, 6, "Dammam")
+        };
+        var options = new GroupingOptions
+        {
+            Enabled = true, Field = "Branch", UnknownName = "Check", NamePattern = "{group} - {count} - {original}"
+        };
+        options.Values.Add(new GroupValueSetting { Value = "Jeddah", RenameTo = "West" });
+        options.Values.Add(new GroupValueSetting { Value = "Dammam", Include = false });
+
+        var plan = GroupingEngine.Plan(splits, options);
+
+        Assert.Equal(1, plan.Excluded);
+        Assert.Equal(new[] { "Riyadh - 2 - payslips", "West - 1 - payslips", "Check - 1 - payslips" },
+            plan.Groups.Select(g => GroupingEngine.OutputName(options, g, "payslips")));
+        Assert.Equal(3, plan.Groups[0].Pages);
+        Assert.True(plan.Groups[2].IsUnknown);
+    }
+
+    [Fact]
+    public void FilenamePatternFillsTagMacroPageAndPartPlaceholders()
+    {
+        var pattern = new FilenamePattern
+        {
+            Pattern = "{part}_{EmpNo}_{macro:Office}-{macro_Office}_p{pagebegin}", Prefix = "Pay_", CounterPadding = 3
+        };
+
+        var name = pattern.Generate(new() { ["EmpNo"] = "1520", ["macro:Office"] = "Riyadh", ["pagebegin"] = "4" }, 7);
+
+        Assert.Equal("Pay_007_1520_Riyadh-Riyadh_p4.pdf", name);
+    }
+
+    [Fact]
+    public void PageRangeGivesSortedDistinctPages()
+    {
+        var (pages, error) = PageRangeParser.Parse("5, 1-3,2,,", 6);
+
+        Assert.Equal("", error);
+        Assert.Equal(new[] { 1, 2, 3, 5 }, pages);
+    }
+
+    [Theory]
+    [InlineData("", "Page range is empty.")]
+    [InlineData("0-3", "Page 0 exceeds document (6 pages).")]
+    [InlineData("2-9", "Page 9 exceeds document (6 pages).")]
+    [InlineData("4-2", "Invalid range: '4-2' — start > end.")]
+    [InlineData("7", "Page 7 exceeds document (6 pages).")]
+    [InlineData("x", "Invalid page number: 'x'.")]
+    public void PageRangeErrorsNameTheFault(string input, string expected)
+    {
+        Assert.Equal(expected, PageRangeParser.Parse(input, 6).Error);
+    }
+
+    [Fact]
+    public async Task RulesFileWithMacrosAndGroupingIsReadBack()
+    {
+        var dir = Directory.CreateTempSubdirectory("pdft-rules").FullName;
+        File.WriteAllText(Path.Combine(dir, "rules.json"), """
+            [{
+              "Id": "r1", "Name": "Payslips", "Condition": "TagValueChanged", "SeparatorMode": "PageWithTag",
+              "Tags": [{ "Name": "EmpNo", "Position": "AnyPage", "Region": "Top", "UseRegex": true, "RegexPattern": "\\d+" }],
+              "Macros": [{ "Name": "Office", "X1": 0.1, "Y1": 0.05, "X2": 0.6, "Y2": 0.12, "SearchText": "Office:" }],
+              "Grouping": { "Enabled": true, "Field": "macro:Office", "Output": "FolderPerValue", "Sort": "BySplitValue" }
+            }]
+            """);
+
+        var rule = Assert.Single(await new RuleStorageService(dir).LoadRulesAsync());
+
+        Assert.Equal(SplitCondition.TagValueChanged, rule.Condition);
+        Assert.Equal(PageRegion.Top, rule.Tags[0].Region);
+        var macro = Assert.Single(rule.Macros);
+        Assert.Equal(("Office", 0.1, 0.05, 0.6, 0.12, "Office:"),
+            (macro.Name, macro.X1, macro.Y1, macro.X2, macro.Y2, macro.SearchText));
+        Assert.Equal(GroupingOutput.FolderPerValue, rule.Grouping.Output);
+        Assert.Equal(GroupingSort.BySplitValue, rule.Grouping.Sort);
+        Assert.True(rule.Validate().isValid);
+    }
+}
