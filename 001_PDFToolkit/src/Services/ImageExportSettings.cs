@@ -2,15 +2,6 @@ using System.IO;
 
 namespace PDFToolkit.Services;
 
-/// <summary>The raster formats the toolkit can export a page as.</summary>
-public enum ImageExportFormat
-{
-    Png,
-    Jpeg,
-    WebP,
-    Tiff,
-}
-
 /// <summary>Everything that controls how a PDF page is rasterised and encoded. <see cref="Quality"/>
 /// is 1-100 for JPEG/WebP and ignored for PNG and TIFF (both lossless).</summary>
 public sealed record ImageExportSettings

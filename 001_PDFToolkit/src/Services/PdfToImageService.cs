@@ -235,7 +235,7 @@ public class PdfToImageService
         // A fresh read-only stream over the shared bytes for each render, so nothing is shared
         // between pages except the array.
         using var ms = new MemoryStream(pdf, writable: false);
-        var options = new RenderOptions
+        var options = new PDFtoImage.RenderOptions
         {
             Dpi = dpi,
             WithAnnotations = true,
@@ -432,7 +432,7 @@ public class PdfToImageService
             {
                 // Entries are stored without compression, since the PNG, JPEG, WebP and LZW TIFF
                 // data is already compressed.
-                using var s = _zip.CreateEntry(name, CompressionLevel.NoCompression).Open();
+                using var s = _zip.CreateEntry(name, System.IO.Compression.CompressionLevel.NoCompression).Open();
                 s.Write(data, 0, data.Length);
             }
             /// <summary>

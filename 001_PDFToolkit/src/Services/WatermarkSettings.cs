@@ -2,9 +2,6 @@ using System.Windows.Media;
 
 namespace PDFToolkit.Services;
 
-/// <summary>What the stamp looks like - the user's choice of building block.</summary>
-public enum WatermarkKind { Text, Image }
-
 /// <summary>Where a non-tiled stamp sits on the page.</summary>
 public enum WatermarkAnchor
 {

@@ -4,8 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace PDFToolkit.ViewModels;
 
-public enum WatermarkFileStatus { Waiting, Processing, Done, Error }
-
 public partial class WatermarkFileItem : ObservableObject
 {
     public string Path { get; }

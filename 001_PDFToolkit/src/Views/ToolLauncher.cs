@@ -25,6 +25,8 @@ public static class ToolLauncher
         ToolType.Split => new MainWindow { DataContext = new MainViewModel() },
         ToolType.ExtractPages => new MainWindow { DataContext = new MainViewModel { UsePageExtract = true } },
         ToolType.Ocr => new MainWindow { DataContext = new MainViewModel { EnableOCR = true } },
+        ToolType.ConvertToImages => new Splitter.PdfToImageWindow(),
+        ToolType.Watermark => new Splitter.WatermarkWindow(),
         _ => Home ?? new HomeWindow()
     };
 

@@ -72,7 +72,7 @@ public partial class PdfToImageWindow : Window
     void Page_Click(object sender, MouseButtonEventArgs e)
     {
         if (sender is FrameworkElement el && el.DataContext is PageThumb page)
-            ViewModel.ClickPage(page, (Keyboard.Modifiers & ModifierKeys.Control) != 0);
+            ViewModel.ClickPage(page, (Keyboard.Modifiers & ModifierKeys.Shift) != 0);
     }
 
     void RangeBox_KeyDown(object sender, KeyEventArgs e)

@@ -1,0 +1,113 @@
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PDFToolkit.Services;
+using SkiaSharp;
+
+namespace PDFToolkit.Tests;
+
+public class ImagesWatermarkTests
+{
+    [Fact]
+    public void SelectPagesTakesEveryPageForABlankRangeAndTheListedOnesOtherwise()
+    {
+        Assert.Equal(new[] { 1, 2, 3, 4 }, WatermarkService.SelectPages(" ", 4, out var blankError));
+        Assert.Null(blankError);
+
+        Assert.Equal(new[] { 1, 3, 4 }, WatermarkService.SelectPages("3-4, 1", 4, out var error));
+        Assert.Null(error);
+    }
+
+    [Fact]
+    public void SelectPagesReportsAPageBeyondTheDocument()
+    {
+        WatermarkService.SelectPages("2-7", 4, out var error);
+
+        Assert.Equal("Page 7 exceeds document (4 pages).", error);
+    }
+
+    [Theory]
+    // The page takes the image's size plus a 10 mm margin on each side.
+    [InlineData(PdfPageSizeMode.FitImage, PdfPageOrientation.Auto, 10, 456.69, 356.69)]
+    // A wide image turns an A4 page to landscape.
+    [InlineData(PdfPageSizeMode.A4, PdfPageOrientation.Auto, 0, 841.89, 595.28)]
+    // Portrait is kept whatever the image's shape.
+    [InlineData(PdfPageSizeMode.Letter, PdfPageOrientation.Portrait, 20, 612, 792)]
+    public void ImagePagesAreSizedAndTheImageFittedInsideTheMargins(PdfPageSizeMode size,
+        PdfPageOrientation orientation, double marginMm, double pageW, double pageH)
+    {
+        var s = new ImageToPdfSettings { PageSize = size, Orientation = orientation, MarginMm = marginMm };
+
+        var (page, image) = ImageToPdfService.Layout(400, 300, s);
+
+        Assert.Equal(pageW, page.Width, 2);
+        Assert.Equal(pageH, page.Height, 2);
+        var margin = marginMm * 72 / 25.4;
+        // Fitted: it touches the margins on one axis and keeps its 4:3 shape, centred on the page.
+        Assert.Equal(4.0 / 3, image.Width / image.Height, 6);
+        Assert.True(Math.Abs(image.X - margin) < 0.01 || Math.Abs(image.Y - margin) < 0.01);
+        Assert.Equal(page.Width / 2, image.X + image.Width / 2, 6);
+        Assert.Equal(page.Height / 2, image.Y + image.Height / 2, 6);
+    }
+
+    [Fact]
+    public void AnchoredStampLandsInThatCornerOfTheTurnedPage()
+    {
+        // A 600 × 400 page shown turned a quarter clockwise: the reader sees 400 wide, 600 high.
+        var bitmap = StampAndRender(rotate: 90, WatermarkAnchor.TopRight, tile: false);
+
+        // The stamp is 80 × 40 (20 % of the shorter side), 20 pt (5 %) in from the top and right edges.
+        var (minX, minY, maxX, maxY) = RedBounds(bitmap);
+        Assert.Equal((400, 600), (bitmap.Width, bitmap.Height));
+        Assert.InRange(minX, 299, 301);
+        Assert.InRange(maxX, 378, 380);
+        Assert.InRange(minY, 19, 21);
+        Assert.InRange(maxY, 58, 60);
+    }
+
+    [Fact]
+    public void TiledStampsCoverThePage()
+    {
+        var bitmap = StampAndRender(rotate: 0, WatermarkAnchor.Center, tile: true);
+
+        // Red within 100 px of every corner of the 600 × 400 page, far from a single centred stamp.
+        foreach (var (cx, cy) in new[] { (0, 0), (500, 0), (0, 300), (500, 300) })
+        {
+            var found = false;
+            for (var y = cy; y < cy + 100 && !found; y++)
+                for (var x = cx; x < cx + 100 && !found; x++)
+                    found = bitmap.GetPixel(x, y).Red > 200 && bitmap.GetPixel(x, y).Green < 60;
+            Assert.True(found, $"no stamp near corner {cx},{cy}");
+        }
+    }
+
+    /// <summary>Stamps a red 2:1 block (20 % of the page) on a made 600 × 400 pt page and renders it at 72 DPI.</summary>
+    private static SKBitmap StampAndRender(int rotate, WatermarkAnchor anchor, bool tile)
+    {
+        using var doc = new PdfDocument();
+        var page = doc.AddPage();
+        page.Width = XUnit.FromPoint(600);
+        page.Height = XUnit.FromPoint(400);
+        page.Rotate = rotate;
+
+        WatermarkService.StampPage(page, 2, 0.2, 0, anchor, tile, 0.1, behind: false,
+            (g, size) => g.DrawRectangle(XBrushes.Red, -size.Width / 2, -size.Height / 2, size.Width, size.Height));
+
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        return PDFtoImage.Conversion.ToImage(ms.ToArray(), 0, options: new PDFtoImage.RenderOptions(Dpi: 72));
+    }
+
+    private static (int MinX, int MinY, int MaxX, int MaxY) RedBounds(SKBitmap bitmap)
+    {
+        int minX = int.MaxValue, minY = int.MaxValue, maxX = -1, maxY = -1;
+        for (var y = 0; y < bitmap.Height; y++)
+            for (var x = 0; x < bitmap.Width; x++)
+            {
+                var c = bitmap.GetPixel(x, y);
+                if (c.Red <= 200 || c.Green >= 60) continue;
+                minX = Math.Min(minX, x); minY = Math.Min(minY, y);
+                maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y);
+            }
+        return (minX, minY, maxX, maxY);
+    }
+}
