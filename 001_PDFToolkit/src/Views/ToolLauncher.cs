@@ -23,6 +23,7 @@ public static class ToolLauncher
     {
         ToolType.Sign => new Splitter.SignatureToolWindow(),
         ToolType.Compress => new Splitter.CompressorWindow(),
+        ToolType.Merge or ToolType.Rotate => new Splitter.OrganizerWindow(),
         ToolType.Split => new MainWindow { DataContext = new MainViewModel() },
         ToolType.ExtractPages => new MainWindow { DataContext = new MainViewModel { UsePageExtract = true } },
         ToolType.Ocr => new MainWindow { DataContext = new MainViewModel { EnableOCR = true } },
