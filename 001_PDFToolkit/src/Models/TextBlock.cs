@@ -6,16 +6,8 @@ namespace PDFToolkit.Models;
 /// A block of text found on a page by auto-detection. Coordinates are fractions of the page as
 /// shown, with Y1 at the top; PageWidth and PageHeight are in PDF units.
 /// </summary>
-public class TextBlock
+public class TextBlock : Services.TextBlockInfo
 {
-    public string Text { get; set; } = string.Empty;
-    public double X1 { get; set; }
-    public double Y1 { get; set; }
-    public double X2 { get; set; }
-    public double Y2 { get; set; }
-    public double PageWidth { get; set; }
-    public double PageHeight { get; set; }
-
     /// <summary>
     /// Text without bidi and zero-width marks (U+200E/F, U+202A–202E, U+2066–2069, U+FEFF), with
     /// whitespace runs collapsed to one space and trimmed.
