@@ -29,6 +29,9 @@ public static class ToolLauncher
         ToolType.Ocr => new MainWindow { DataContext = new MainViewModel { EnableOCR = true } },
         ToolType.ConvertToImages => new Splitter.PdfToImageWindow(),
         ToolType.Watermark => new Splitter.WatermarkWindow(),
+        ToolType.Protect => new Splitter.SecurityWindow(),
+        ToolType.Unlock => new Splitter.SecurityWindow { ViewModel = { Mode = SecurityMode.Unlock } },
+        ToolType.PdfViewer => new Splitter.PdfViewerWindow(),
         _ => Home ?? new HomeWindow()
     };
 

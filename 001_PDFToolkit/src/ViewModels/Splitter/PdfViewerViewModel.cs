@@ -134,7 +134,7 @@ namespace PDFToolkit.ViewModels.Splitter
                     for (int p = 1; p <= pdf.GetNumberOfPages(); p++)
                     {
                         var pg = pdf.GetPage(p);
-                        iText.Kernel.Geom.Rectangle r = pg.GetPageSize();
+                        iText.Kernel.Geom.Rectangle r = pg.GetCropBox();
                         // A page with /Rotate 90 or 270 is shown turned, so its width and height
                         // are swapped here. Everything downstream sees upright display geometry.
                         bool turned = pg.GetRotation() % 180 != 0;
