@@ -2,6 +2,7 @@ using iText.Kernel.Exceptions;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PDFToolkit.Services;
+using PDFToolkit.ViewModels;
 
 namespace PDFToolkit.Tests;
 
@@ -73,6 +74,45 @@ public class CompressOrganizeTests
         Assert.False(r.Success);
         Assert.Equal("Cancelled.", r.Error);
         Assert.Equal(new[] { source }, Directory.GetFiles(dir));
+    }
+
+    [Fact]
+    public async Task CompressorWritesACompressedCopyBesideTheOriginal()
+    {
+        var staff = TestPdf.Staff();
+        var vm = new CompressorViewModel();
+        vm.AddFiles([staff]);
+
+        await vm.CompressCommand.ExecuteAsync(null);
+
+        var item = Assert.Single(vm.Files);
+        Assert.Equal(Path.Combine(Path.GetDirectoryName(staff)!, "staff_compressed.pdf"), item.OutputPath);
+        Assert.Equal(CompressFileStatus.Done, item.Status);
+        Assert.Equal("structure optimized", item.DetailText);
+        var texts = TestPdf.Texts(item.OutputPath);
+        Assert.Equal(5, texts.Length);
+        Assert.All(texts, t => Assert.Contains(TestPdf.TrialMark, t));
+        Assert.StartsWith("Done — 1 of 1 file compressed.", vm.StatusText);
+    }
+
+    [Fact]
+    public async Task OrganizerSavesPagesInOrderTurnedWithABlankPage()
+    {
+        var staff = TestPdf.Staff();
+        var output = Path.Combine(Path.GetDirectoryName(staff)!, "organized.pdf");
+        var entries = new List<OrganizerEntry> { new(staff, 3, 0, 0, 0), new(null, 0, 0, 300, 400), new(staff, 1, 90, 0, 0) };
+
+        var r = await new PdfOrganizerService().SaveAsync(entries, output, new SyncProgress(_ => { }));
+
+        Assert.True(r.Success, r.Error);
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(output);
+        var pages = pdf.GetPages().ToList();
+        Assert.Equal(3, pages.Count);
+        Assert.StartsWith("Employee: Bob", pages[0].Text);
+        Assert.Equal((300.0, 400.0), (pages[1].Width, pages[1].Height));
+        Assert.StartsWith("Employee: Alice", pages[2].Text);
+        Assert.Equal(90, pages[2].Rotation.Value);
+        Assert.All(pages, p => Assert.Contains(TestPdf.TrialMark, p.Text));
     }
 
     /// <summary>Reports on the calling thread, unlike Progress&lt;T&gt;.</summary>

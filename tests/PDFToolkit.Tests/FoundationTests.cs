@@ -1,6 +1,4 @@
-using System.Text;
 using iText.Kernel.Exceptions;
-using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PDFToolkit.Models;
 using PDFToolkit.Services;
@@ -21,7 +19,7 @@ public class FoundationTests : IDisposable
     [Fact]
     public void TrialWatermarkStampsEveryPage()
     {
-        var path = Save(NewPdf(0, 2, ("Payslip", 50, 700)));
+        var path = Save(TestPdf.New(0, 2, ("Payslip", 50, 700)));
 
         TrialWatermark.Add(path);
 
@@ -29,7 +27,7 @@ public class FoundationTests : IDisposable
         Assert.Equal(2, pdf.NumberOfPages);
         foreach (var page in pdf.GetPages())
         {
-            Assert.Contains("Made with PDF Toolkit (free trial)", page.Text);
+            Assert.Contains(TestPdf.TrialMark, page.Text);
             Assert.Contains(page.ExperimentalAccess.GetAnnotations(), a => a.Type == AnnotationType.Link);
         }
     }
@@ -37,7 +35,7 @@ public class FoundationTests : IDisposable
     [Fact]
     public void TrialWatermarkLeavesPasswordProtectedFileAsItWas()
     {
-        var doc = NewPdf(0, 1, ("Secret", 50, 700));
+        var doc = TestPdf.New(0, 1, ("Secret", 50, 700));
         doc.SecuritySettings.UserPassword = "pw";
         var path = Save(doc);
         var before = File.ReadAllBytes(path);
@@ -50,7 +48,7 @@ public class FoundationTests : IDisposable
     [Fact]
     public void UserPasswordRaisesBadPassword()
     {
-        var doc = NewPdf(0, 1, ("Secret", 50, 700));
+        var doc = TestPdf.New(0, 1, ("Secret", 50, 700));
         doc.SecuritySettings.UserPassword = "pw";
         var path = Save(doc);
 
@@ -64,7 +62,7 @@ public class FoundationTests : IDisposable
     [InlineData(90, 50, 100, 400, 700)]
     public void RectangleReadsOnlyTextInsideTopLeftRegion(int rotate, int inX, int inY, int outX, int outY)
     {
-        var path = Save(NewPdf(rotate, 1, ("INSIDE", inX, inY), ("OUTSIDE", outX, outY)));
+        var path = Save(TestPdf.New(rotate, 1, ("INSIDE", inX, inY), ("OUTSIDE", outX, outY)));
 
         var text = new PdfRenderService().GetTextFromRectangleNormalized(path, 1, 0, 0, 0.5, 0.2, false);
 
@@ -77,7 +75,7 @@ public class FoundationTests : IDisposable
     {
         // "MID" and "TEXT" are two close runs that the extractor merges into one word; read a
         // second time they would come out as "MIDTEXTTEXT".
-        var path = Save(NewPdf(0, 1, ("TOPTEXT", 50, 700), ("MID", 50, 400), ("TEXT", 74, 400), ("BOTTEXT", 50, 100)));
+        var path = Save(TestPdf.New(0, 1, ("TOPTEXT", 50, 700), ("MID", 50, 400), ("TEXT", 74, 400), ("BOTTEXT", 50, 100)));
 
         var text = new PdfRenderService().GetTextFromRegion(path, 1, PageRegion.Middle);
 
@@ -87,7 +85,7 @@ public class FoundationTests : IDisposable
     [Fact]
     public void TextBlocksAreFoundSeparately()
     {
-        var path = Save(NewPdf(0, 1, ("ALPHA", 60, 700), ("OMEGA", 400, 300)));
+        var path = Save(TestPdf.New(0, 1, ("ALPHA", 60, 700), ("OMEGA", 400, 300)));
 
         var blocks = new PdfRenderService().GetTextBlocks(path, 1);
 
@@ -101,38 +99,12 @@ public class FoundationTests : IDisposable
     [Fact]
     public void BlankPageIsBlankAndTextPageIsNot()
     {
-        var path = Save(NewPdf(0, 1));
-        var textPath = Save(NewPdf(0, 1, ("Some content on this page", 50, 700)));
+        var path = Save(TestPdf.New(0, 1));
+        var textPath = Save(TestPdf.New(0, 1, ("Some content on this page", 50, 700)));
         var service = new PdfRenderService();
 
         Assert.True(service.IsPageBlank(path, 1, 10));
         Assert.False(service.IsPageBlank(textPath, 1, 10));
-    }
-
-    /// <summary>600 x 800 pt pages, each with the given Helvetica 12 pt texts at user-space
-    /// baselines.</summary>
-    private static PdfDocument NewPdf(int rotate, int pages, params (string Text, int X, int Y)[] texts)
-    {
-        var doc = new PdfDocument();
-        var font = new PdfDictionary(doc);
-        font.Elements.SetName("/Type", "/Font");
-        font.Elements.SetName("/Subtype", "/Type1");
-        font.Elements.SetName("/BaseFont", "/Helvetica");
-        font.Elements.SetName("/Encoding", "/WinAnsiEncoding");
-        doc.Internals.AddObject(font);
-        for (int i = 0; i < pages; i++)
-        {
-            var page = doc.AddPage();
-            page.Width = XUnit.FromPoint(600);
-            page.Height = XUnit.FromPoint(800);
-            page.Rotate = rotate;
-            var fonts = new PdfDictionary(doc);
-            fonts.Elements["/F1"] = font.Reference;
-            page.Resources.Elements["/Font"] = fonts;
-            var ops = string.Concat(texts.Select(t => $"BT /F1 12 Tf {t.X} {t.Y} Td ({t.Text}) Tj ET\n"));
-            page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(ops));
-        }
-        return doc;
     }
 
     private string Save(PdfDocument doc)

@@ -50,6 +50,31 @@ public class ImagesWatermarkTests
     }
 
     [Fact]
+    public async Task ImagesBecomeOneMarkedPageEachInOrder()
+    {
+        var dir = Directory.CreateTempSubdirectory("pdft-img").FullName;
+        string Png(string name, int w, int h)
+        {
+            using var bitmap = new SKBitmap(w, h);
+            bitmap.Erase(SKColors.Green);
+            var path = Path.Combine(dir, name);
+            File.WriteAllBytes(path, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+            return path;
+        }
+        var images = new List<ImageInput> { new(Png("wide.png", 400, 300), 0), new(Png("tall.png", 200, 400), 90) };
+        var output = Path.Combine(dir, "images.pdf");
+
+        var result = await new ImageToPdfService().ConvertAsync(images, output,
+            new ImageToPdfSettings { PageSize = PdfPageSizeMode.FitImage }, new Progress<int>());
+
+        Assert.True(result.Success, result.Error);
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(output);
+        Assert.Equal(new[] { (400.0, 300.0), (400.0, 200.0) }, pdf.GetPages().Select(p => (p.Width, p.Height)));
+        Assert.All(pdf.GetPages(), p => Assert.Single(p.GetImages()));
+        Assert.All(pdf.GetPages(), p => Assert.Contains(TestPdf.TrialMark, p.Text));
+    }
+
+    [Fact]
     public void AnchoredStampLandsInThatCornerOfTheTurnedPage()
     {
         // A 600 × 400 page shown turned a quarter clockwise: the reader sees 400 wide, 600 high.

@@ -1,4 +1,5 @@
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
 using PDFToolkit.Services;
 
 namespace PDFToolkit.Tests;
@@ -83,6 +84,28 @@ public class SecurityTests
         var info = PdfSecurityService.Inspect(dst);
         Assert.False(info.IsEncrypted);
         Assert.Equal(2, info.PageCount);
+    }
+
+    [Fact]
+    public async Task ProtectEncryptsWithBothPasswordsAndTheChosenPermissions()
+    {
+        var staff = TestPdf.Staff();
+        var dst = Path.Combine(Dir, "protected.pdf");
+        var settings = new ProtectSettings { OpenPassword = "open", PermissionsPassword = "perm", Print = PrintPermission.LowQuality, AllowCopy = true };
+
+        var result = await new PdfSecurityService().ProtectAsync(staff, dst, settings);
+
+        Assert.True(result.Success, result.Error);
+        Assert.True(PdfSecurityService.Inspect(dst).NeedsOpenPassword);
+        using (var perm = PdfReader.Open(dst, "perm", PdfDocumentOpenMode.Modify))
+        {
+            var s = perm.SecuritySettings;
+            Assert.Equal((true, false, true, false, false, false), (s.PermitPrint, s.PermitFullQualityPrint, s.PermitExtractContent,
+                s.PermitModifyDocument, s.PermitAnnotations, s.PermitAssembleDocument));
+        }
+        var texts = TestPdf.Texts(dst, "open");
+        Assert.Equal(5, texts.Length);
+        Assert.All(texts, t => Assert.Contains(TestPdf.TrialMark, t));
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using PDFToolkit.Models;
 using PDFToolkit.Services;
+using PDFToolkit.Utils;
+using SkiaSharp;
 using ITextDocument = iText.Kernel.Pdf.PdfDocument;
 using ITextReader = iText.Kernel.Pdf.PdfReader;
 using SharpDocument = PdfSharp.Pdf.PdfDocument;
@@ -77,5 +79,31 @@ public class SignatureTests
 
         Assert.Equal(new[] { a, b, c, d, e, f },
             new[] { m.a, m.b, m.c, m.d, m.e, m.f }.Select(v => MathF.Round(v, 3)));
+    }
+
+    [Fact]
+    public async Task SavedSignatureIsDrawnOnItsPageAndTheFileMarked()
+    {
+        var staff = TestPdf.Staff();
+        var output = Path.Combine(Path.GetDirectoryName(staff)!, "staff_signed.pdf");
+        using var bitmap = new SKBitmap(40, 20);
+        bitmap.Erase(SKColors.Blue);
+        var png = bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+        var item = new SignatureEmbedItem
+        {
+            PageNumber = 2, PngBytes = png, NormalizedLeft = 0.5, NormalizedTop = 0.5, NormalizedWidth = 0.2, NormalizedHeight = 0.05
+        };
+
+        // As SignatureToolViewModel saves: embed, then mark unless licensed.
+        var result = await new SignaturePdfEmbedder().EmbedSignaturesAsync(staff, output, [item]);
+        if (!LicenseGuard.IsLicensed) TrialWatermark.Add(output);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal(1, result.EmbeddedCount);
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(output);
+        Assert.Equal(new[] { 0, 1, 0, 0, 0 }, pdf.GetPages().Select(p => p.GetImages().Count()));
+        var image = pdf.GetPage(2).GetImages().Single().Bounds;
+        Assert.Equal((300, 400, 120, 40), ((int)Math.Round(image.Left), (int)Math.Round(image.Top), (int)Math.Round(image.Width), (int)Math.Round(image.Height)));
+        Assert.All(pdf.GetPages(), p => Assert.Contains(TestPdf.TrialMark, p.Text));
     }
 }

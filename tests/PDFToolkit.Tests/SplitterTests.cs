@@ -90,4 +90,65 @@ public class SplitterTests
         Assert.Equal(GroupingSort.BySplitValue, rule.Grouping.Sort);
         Assert.True(rule.Validate().isValid);
     }
+
+    private static RuleDefinition EmployeeRule() => new()
+    {
+        Name = "Payslips", Condition = SplitCondition.TagValueChanged,
+        Tags = { new SplitTag { Name = "Employee", UseRegex = true, RegexPattern = @"Employee: (\w+)" } },
+        FilenamePattern = { Pattern = "{part}_{Employee}_p{pagebegin}-{pageend}" }
+    };
+
+    private static (string Name, int Pages, bool Marked)[] Outputs(IEnumerable<string> files) =>
+        files.Select(f => (Path.GetFileName(f), TestPdf.Texts(f).Length, TestPdf.Texts(f).All(t => t.Contains(TestPdf.TrialMark))))
+            .OrderBy(o => o.Item1).ToArray();
+
+    [Fact]
+    public async Task RuleSplitGivesOneMarkedFilePerEmployee()
+    {
+        var staff = TestPdf.Staff();
+        var output = Path.Combine(Path.GetDirectoryName(staff)!, "out");
+
+        var result = await new PdfSplitterService().SplitPdfAsync(staff, output, null, null, false, null, EmployeeRule());
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal([("001_Alice_p1-2.pdf", 2, true), ("002_Bob_p3-3.pdf", 1, true), ("003_Carol_p4-5.pdf", 2, true)],
+            Outputs(result.OutputFiles));
+    }
+
+    [Fact]
+    public void PagesPerFileAndExtractWriteTheChosenPages()
+    {
+        var staff = TestPdf.Staff();
+        var output = Path.Combine(Path.GetDirectoryName(staff)!, "out");
+        var splitter = new PdfSplitterService();
+
+        var parts = splitter.SplitPdfByPageCount(staff, output, 2);
+        var extracted = splitter.ExtractPages(staff, [3, 5], output, "picked");
+
+        Assert.Equal([("staff_p1-p2.pdf", 2, true), ("staff_p3-p4.pdf", 2, true), ("staff_p5-p5.pdf", 1, true)], Outputs(parts));
+        Assert.Equal([("picked.pdf", 2, true)], Outputs([extracted]));
+        Assert.Equal(["Employee: Bob", "Employee: Carol"], TestPdf.Texts(extracted).Select(t => t[..t.IndexOf("Emp No")]).ToArray());
+    }
+
+    [Fact]
+    public async Task GroupRunExtractsTheGroupsEmployeesByNumber()
+    {
+        var staff = TestPdf.Staff();
+        var output = Path.Combine(Path.GetDirectoryName(staff)!, "out");
+        var group = new EmployeeGroup
+        {
+            Name = "Sales",
+            Members = { new GroupMember { Name = "Alice", EmployeeNumber = "100101" }, new GroupMember { Name = "Dan", EmployeeNumber = "100909" },
+                        new GroupMember { Name = "Carol", EmployeeNumber = "100303" } }
+        };
+
+        var result = await new PdfSplitterService().SplitPdfByGroupAsync(staff, output, EmployeeRule(), group,
+            GroupOutputMode.FilePerEmployee, createGroupSubfolder: true);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal([("Alice - Sales.pdf", 2, true), ("Carol - Sales.pdf", 2, true)], Outputs(result.OutputFiles));
+        Assert.All(result.OutputFiles, f => Assert.Equal(Path.Combine(output, "Sales"), Path.GetDirectoryName(f)));
+        Assert.Equal(["Alice", "Carol"], result.GroupReport!.FoundMembers);
+        Assert.Single(result.GroupReport.MissingMembers);
+    }
 }

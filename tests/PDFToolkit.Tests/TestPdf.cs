@@ -1,0 +1,57 @@
+using System.Text;
+using PdfSharp.Pdf;
+using PdfSharp.Drawing;
+
+namespace PDFToolkit.Tests;
+
+/// <summary>Made PDFs with real text: 600 x 800 pt pages, Helvetica 12 pt at user-space baselines.</summary>
+internal static class TestPdf
+{
+    public static PdfDocument New(int rotate, int pages, params (string Text, int X, int Y)[] texts) =>
+        Pages(rotate, Enumerable.Repeat(texts, pages).ToArray());
+
+    /// <summary>One page per entry, carrying that entry's texts.</summary>
+    public static PdfDocument Pages(int rotate, params (string Text, int X, int Y)[][] pages)
+    {
+        var doc = new PdfDocument();
+        var font = new PdfDictionary(doc);
+        font.Elements.SetName("/Type", "/Font");
+        font.Elements.SetName("/Subtype", "/Type1");
+        font.Elements.SetName("/BaseFont", "/Helvetica");
+        font.Elements.SetName("/Encoding", "/WinAnsiEncoding");
+        doc.Internals.AddObject(font);
+        foreach (var texts in pages)
+        {
+            var page = doc.AddPage();
+            page.Width = XUnit.FromPoint(600);
+            page.Height = XUnit.FromPoint(800);
+            page.Rotate = rotate;
+            var fonts = new PdfDictionary(doc);
+            fonts.Elements["/F1"] = font.Reference;
+            page.Resources.Elements["/Font"] = fonts;
+            var ops = string.Concat(texts.Select(t => $"BT /F1 12 Tf {t.X} {t.Y} Td ({t.Text}) Tj ET\n"));
+            page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(ops));
+        }
+        return doc;
+    }
+
+    /// <summary>staff.pdf in a new folder: Alice (100101) on pages 1-2, Bob (100202) on 3, Carol (100303) on 4-5.</summary>
+    public static string Staff()
+    {
+        (string, int, int)[] Slip(string name, string number) => [($"Employee: {name}", 50, 700), ($"Emp No: {number}", 50, 680)];
+        var path = Path.Combine(Directory.CreateTempSubdirectory("pdft-staff").FullName, "staff.pdf");
+        using var doc = Pages(0, Slip("Alice", "100101"), Slip("Alice", "100101"), Slip("Bob", "100202"),
+            Slip("Carol", "100303"), Slip("Carol", "100303"));
+        doc.Save(path);
+        return path;
+    }
+
+    /// <summary>The text of each page of a PDF.</summary>
+    public static string[] Texts(string path, string password = "")
+    {
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(path, new UglyToad.PdfPig.ParsingOptions { Password = password });
+        return pdf.GetPages().Select(p => p.Text).ToArray();
+    }
+
+    public const string TrialMark = "Made with PDF Toolkit (free trial)";
+}
