@@ -6,16 +6,16 @@ namespace PDFToolkit.Tests;
 public class CommandLineTests
 {
     [Theory]
-    [InlineData("--action=compress", ToolType.Compress)]
+    [InlineData("--Action=Compress", ToolType.Compress)]
     [InlineData("--action=convert-to-images", ToolType.ConvertToImages)]
     [InlineData("--action=pdf-viewer", ToolType.PdfViewer)]
     [InlineData("--action=unknown", ToolType.None)]
     public void ActionAndFileAreParsed(string action, ToolType expected)
     {
-        var args = CommandLineService.Parse(new[] { action, "--file=\"C:\\Docs\\a.pdf\"" });
+        var args = CommandLineService.Parse(new[] { action, "--File=\"C:\\Docs\\Payroll March.pdf\"" });
 
         Assert.Equal(expected, args.Action);
         Assert.Equal(expected != ToolType.None, args.IsValid);
-        Assert.Equal(@"c:\docs\a.pdf", args.FilePath);
+        Assert.Equal(@"C:\Docs\Payroll March.pdf", args.FilePath);
     }
 }

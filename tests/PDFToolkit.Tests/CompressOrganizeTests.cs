@@ -114,10 +114,4 @@ public class CompressOrganizeTests
         Assert.Equal(90, pages[2].Rotation.Value);
         Assert.All(pages, p => Assert.Contains(TestPdf.TrialMark, p.Text));
     }
-
-    /// <summary>Reports on the calling thread, unlike Progress&lt;T&gt;.</summary>
-    private sealed class SyncProgress(Action<int> report) : IProgress<int>
-    {
-        public void Report(int value) => report(value);
-    }
 }

@@ -1,6 +1,7 @@
 using PDFToolkit.Models;
 using PDFToolkit.Services;
 using PDFToolkit.Utils;
+using PDFToolkit.ViewModels;
 
 namespace PDFToolkit.Tests;
 
@@ -150,5 +151,79 @@ public class SplitterTests
         Assert.All(result.OutputFiles, f => Assert.Equal(Path.Combine(output, "Sales"), Path.GetDirectoryName(f)));
         Assert.Equal(["Alice", "Carol"], result.GroupReport!.FoundMembers);
         Assert.Single(result.GroupReport.MissingMembers);
+    }
+
+    [Fact]
+    public async Task SecondRunIntoANewFolderGivesTheSameNames()
+    {
+        var staff = TestPdf.Staff();
+        var dir = Path.GetDirectoryName(staff)!;
+        var splitter = new PdfSplitterService();
+
+        var first = await splitter.SplitPdfAsync(staff, Path.Combine(dir, "a"), null, null, false, null, EmployeeRule());
+        var second = await splitter.SplitPdfAsync(staff, Path.Combine(dir, "b"), null, null, false, null, EmployeeRule());
+        var parts = splitter.SplitPdfByPageCount(staff, Path.Combine(dir, "c"), 5);
+        var partsAgain = splitter.SplitPdfByPageCount(staff, Path.Combine(dir, "d"), 5);
+
+        Assert.Equal(first.OutputFiles.Select(Path.GetFileName).Order(), second.OutputFiles.Select(Path.GetFileName).Order());
+        Assert.Equal(["staff_p1-p5.pdf", "staff_p1-p5.pdf"], parts.Concat(partsAgain).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void StopEndsPagesPerFile()
+    {
+        var staff = TestPdf.Staff();
+        var splitter = new PdfSplitterService();
+
+        var parts = splitter.SplitPdfByPageCount(staff, Path.Combine(Path.GetDirectoryName(staff)!, "out"), 1,
+            new SyncProgress(_ => splitter.Cancel()));
+
+        Assert.Single(parts);
+        Assert.True(splitter.IsCancelled);
+    }
+
+    [Fact]
+    public async Task GroupingReportShowsEachDocumentsValueAfterAFilter()
+    {
+        var staff = TestPdf.Staff();
+        var output = Path.Combine(Path.GetDirectoryName(staff)!, "out");
+        var rule = EmployeeRule();
+        rule.Tags.Add(new SplitTag { Name = "Office", UseRegex = true, RegexPattern = @"Office: \w+" });
+        rule.Grouping = new GroupingOptions { Enabled = true, Field = "Office", Output = GroupingOutput.FilePerValue };
+        rule.Grouping.Values.Add(new GroupValueSetting { Value = "Jeddah", Include = false });
+
+        var result = await new PdfSplitterService().SplitPdfAsync(staff, output, null, null, false, null, rule);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        var rows = File.ReadAllLines(result.Grouping!.ReportFile!).SkipWhile(l => l != "").Skip(2).ToArray();
+        Assert.Equal(["\"Riyadh\",\"Alice\",\"Riyadh\",1,2", "\"Riyadh\",\"Carol\",\"Riyadh\",4,5"], rows);
+    }
+
+    [Fact]
+    public void PagesPerFileStaysAtOneOrMore()
+    {
+        var vm = new MainViewModel { PagesPerFile = 0 };
+        Assert.Equal(1, vm.PagesPerFile);
+
+        vm.PagesPerFile = -3;
+        Assert.Equal(1, vm.PagesPerFile);
+    }
+
+    [Fact]
+    public void CancelledRuleEditorLeavesTheRuleAsItWas()
+    {
+        var rule = EmployeeRule();
+        rule.Grouping.Field = "Employee";
+        var vm = new RuleEditorViewModel(rule);
+
+        rule.Name = "Edited";
+        rule.Tags[0].RegexPattern = "changed";
+        vm.AddTagCommand.Execute(null);
+        rule.Grouping.Field = "Tag 2";
+        vm.Revert();
+
+        Assert.Equal("Payslips", rule.Name);
+        Assert.Equal(@"Employee: (\w+)", Assert.Single(rule.Tags).RegexPattern);
+        Assert.Equal("Employee", rule.Grouping.Field);
     }
 }

@@ -35,13 +35,15 @@ internal static class TestPdf
         return doc;
     }
 
-    /// <summary>staff.pdf in a new folder: Alice (100101) on pages 1-2, Bob (100202) on 3, Carol (100303) on 4-5.</summary>
+    /// <summary>staff.pdf in a new folder: Alice (100101, Riyadh) on pages 1-2, Bob (100202, Jeddah) on 3,
+    /// Carol (100303, Riyadh) on 4-5.</summary>
     public static string Staff()
     {
-        (string, int, int)[] Slip(string name, string number) => [($"Employee: {name}", 50, 700), ($"Emp No: {number}", 50, 680)];
+        (string, int, int)[] Slip(string name, string number, string office) =>
+            [($"Employee: {name}", 50, 700), ($"Emp No: {number}", 50, 680), ($"Office: {office}", 50, 660)];
         var path = Path.Combine(Directory.CreateTempSubdirectory("pdft-staff").FullName, "staff.pdf");
-        using var doc = Pages(0, Slip("Alice", "100101"), Slip("Alice", "100101"), Slip("Bob", "100202"),
-            Slip("Carol", "100303"), Slip("Carol", "100303"));
+        using var doc = Pages(0, Slip("Alice", "100101", "Riyadh"), Slip("Alice", "100101", "Riyadh"), Slip("Bob", "100202", "Jeddah"),
+            Slip("Carol", "100303", "Riyadh"), Slip("Carol", "100303", "Riyadh"));
         doc.Save(path);
         return path;
     }
@@ -54,4 +56,10 @@ internal static class TestPdf
     }
 
     public const string TrialMark = "Made with PDF Toolkit (free trial)";
+}
+
+/// <summary>Reports on the calling thread, unlike Progress&lt;T&gt;.</summary>
+internal sealed class SyncProgress(Action<int> report) : IProgress<int>
+{
+    public void Report(int value) => report(value);
 }

@@ -27,7 +27,7 @@ public static class CommandLineService
 
         for (var i = 0; i < args.Length; i++)
         {
-            // Each argument is lowercased, which also lowercases the --file path value.
+            // Switch names match in any case; the --file path keeps its own.
             var arg = args[i].Trim().ToLowerInvariant();
 
             if (arg.StartsWith("--action="))
@@ -39,7 +39,7 @@ public static class CommandLineService
             else if (arg.StartsWith("--file="))
             {
                 // 7 is the length of "--file=".
-                var value = arg[7..];
+                var value = args[i].Trim()[7..];
                 result.FilePath = Unquote(value);
             }
             else if (arg == "--register-context-menu")

@@ -59,6 +59,9 @@ namespace PDFToolkit.Services
             _logger.Warning("Processing cancellation requested.");
         }
 
+        /// <summary>True once Stop was asked for, until the next split starts.</summary>
+        public bool IsCancelled => _isCancelled;
+
         /// <summary>
         /// Main entry point - Splits a PDF file into multiple documents
         /// </summary>
@@ -73,6 +76,7 @@ namespace PDFToolkit.Services
         {
             // Resetting the flag here means a Cancel sent before this call has no effect.
             _isCancelled = false;
+            _fileNaming.Reset();
             var stopwatch = Stopwatch.StartNew();
             var result = new SplitResult { SourceFile = pdfPath, Success = false };
 
@@ -176,6 +180,8 @@ namespace PDFToolkit.Services
         /// </summary>
         public List<string> SplitPdfByPageCount(string pdfPath, string outputFolder, int pagesPerFile, IProgress<int> progress = null)
         {
+            _isCancelled = false;
+            _fileNaming.Reset();
             var outputFiles = new List<string>();
             int totalPages = GetPageCount(pdfPath);
 
@@ -188,6 +194,7 @@ namespace PDFToolkit.Services
 
             for (int i = 0; i < totalFiles; i++)
             {
+                if (_isCancelled) break;
                 int startPage = i * pagesPerFile + 1;
                 int endPage = Math.Min((i + 1) * pagesPerFile, totalPages);
 
@@ -211,6 +218,8 @@ namespace PDFToolkit.Services
         /// </summary>
         public string ExtractPages(string pdfPath, List<int> pageNumbers, string outputFolder, string outputName = null)
         {
+            _isCancelled = false;
+            _fileNaming.Reset();
             Directory.CreateDirectory(outputFolder);
             string baseName = Path.GetFileNameWithoutExtension(pdfPath);
             string uniqueName = _fileNaming.GenerateUniqueFileName(outputFolder, outputName ?? baseName + "_extracted", 1);
@@ -716,7 +725,7 @@ namespace PDFToolkit.Services
             {
                 try
                 {
-                    report.ReportFile = WriteGroupingCsv(outputFolder, baseName, report, plan, options.Field);
+                    report.ReportFile = WriteGroupingCsv(outputFolder, baseName, report, plan, options.Field, splitPoints);
                 }
                 catch (Exception ex)
                 {
@@ -756,7 +765,7 @@ namespace PDFToolkit.Services
         }
 
         private static string WriteGroupingCsv(string folder, string original, GroupingReport report,
-                                               GroupingPlan plan, string fieldKey)
+                                               GroupingPlan plan, string fieldKey, List<SplitPoint> splitPoints)
         {
             // CSV quoting: the field is wrapped in quotes and inner quotes are doubled, so a"b
             // becomes "a""b". Null becomes "".
@@ -772,10 +781,9 @@ namespace PDFToolkit.Services
             if (plan.UnknownSkipped > 0)
                 sb.AppendLine($"{Q("(no value, left out)")},{plan.UnknownSkipped},");
 
-            // One value per document, in the same order the nested loop below walks.
-            var valuesPerDocument = GroupingEngine.ValuesOf(
-                plan.Groups.SelectMany(g => g.Items).ToList(), fieldKey);
-            int valueIndex = 0;
+            // Each document's value as the plan worked it out, over all split points.
+            var values = GroupingEngine.ValuesOf(splitPoints, fieldKey);
+            var valuesPerDocument = splitPoints.Select((sp, i) => (sp, i)).ToDictionary(x => x.sp, x => values[x.i]);
 
             sb.AppendLine();
             sb.AppendLine($"{Q("Group")},{Q("Document")},{Q(report.Field)},{Q("From page")},{Q("To page")}");
@@ -786,7 +794,7 @@ namespace PDFToolkit.Services
                     // The split tag's raw text, falling back to the first captured value.
                     string value = sp.TagValues.TryGetValue("splittag", out var raw) && !String.IsNullOrEmpty(raw)
                         ? raw : (sp.TagValues.Values.FirstOrDefault() ?? "");
-                    string resolved = valuesPerDocument[valueIndex++];
+                    string resolved = valuesPerDocument[sp];
                     sb.AppendLine($"{Q(g.Name)},{Q(value)},{Q(resolved)},{sp.StartPage},{sp.EndPage}");
                 }
             }

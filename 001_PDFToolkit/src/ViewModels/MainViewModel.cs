@@ -364,70 +364,88 @@ namespace PDFToolkit.ViewModels
                     ShowGroupCompletion(SelectedEmployeeGroup, results);
                     return;
                 }
-                else if (!string.IsNullOrWhiteSpace(SelectedPdfPath))
+                else if (UsePageSplit || UsePageExtract || !string.IsNullOrWhiteSpace(SelectedPdfPath))
                 {
-                    if (UsePageSplit)
+                    // With a folder, the page modes run on each PDF of its top level, as the rule
+                    // and keyword modes do in the batch below.
+                    var pdfFiles = string.IsNullOrWhiteSpace(SelectedPdfPath)
+                        ? Directory.GetFiles(SelectedFolderPath, "*.pdf", SearchOption.TopDirectoryOnly).ToList()
+                        : new List<string> { SelectedPdfPath };
+                    results = new List<SplitResult>();
+                    foreach (var pdfPath in pdfFiles)
                     {
-                        var files = await Task.Run(() =>
-                            _pdfSplitter.SplitPdfByPageCount(SelectedPdfPath, OutputFolderPath, PagesPerFile, progress));
-                        results = new List<SplitResult> { new SplitResult
+                        if (UsePageSplit)
                         {
-                            SourceFile = SelectedPdfPath, OutputFiles = files,
-                            OutputFileCount = files.Count, Success = true
-                        }};
-                    }
-                    else if (UsePageExtract)
-                    {
-                        // A page count of 0 means the file could not be read; the parser then
-                        // decides what range is valid against 0.
-                        int pageCount = GetPdfPageCount(SelectedPdfPath);
-                        var (pages, error) = PageRangeParser.Parse(PageRangeInput, pageCount);
-                        if (!string.IsNullOrEmpty(error))
-                        {
-                            AppMessage.Show(error, "Invalid Page Range", MessageBoxButton.OK, MessageBoxImage.Warning);
-                            // Cleared here as well as in finally; the return inside try still
-                            // reaches finally.
-                            IsProcessing = false;
-                            return;
+                            var files = await Task.Run(() =>
+                                _pdfSplitter.SplitPdfByPageCount(pdfPath, OutputFolderPath, PagesPerFile, progress));
+                            results.Add(new SplitResult
+                            {
+                                SourceFile = pdfPath, OutputFiles = files,
+                                OutputFileCount = files.Count, Success = true
+                            });
                         }
-
-                        List<string> files;
-                        if (ExtractMergeToOneFile)
+                        else if (UsePageExtract)
                         {
-                            string merged = await Task.Run(() =>
-                                _pdfSplitter.ExtractPages(SelectedPdfPath, pages, OutputFolderPath,
-                                    string.IsNullOrWhiteSpace(ExtractOutputName) ? null : ExtractOutputName));
-                            files = new List<string> { merged };
+                            // A page count of 0 means the file could not be read; the parser then
+                            // decides what range is valid against 0.
+                            int pageCount = GetPdfPageCount(pdfPath);
+                            var (pages, error) = PageRangeParser.Parse(PageRangeInput, pageCount);
+                            if (!string.IsNullOrEmpty(error) && pdfFiles.Count > 1)
+                            {
+                                // In a folder, a PDF the range doesn't fit fails on its own.
+                                results.Add(new SplitResult { SourceFile = pdfPath, ErrorMessage = error });
+                                continue;
+                            }
+                            if (!string.IsNullOrEmpty(error))
+                            {
+                                AppMessage.Show(error, "Invalid Page Range", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                // Cleared here as well as in finally; the return inside try still
+                                // reaches finally.
+                                IsProcessing = false;
+                                return;
+                            }
+
+                            List<string> files;
+                            if (ExtractMergeToOneFile)
+                            {
+                                string merged = await Task.Run(() =>
+                                    _pdfSplitter.ExtractPages(pdfPath, pages, OutputFolderPath,
+                                        string.IsNullOrWhiteSpace(ExtractOutputName) ? null : ExtractOutputName));
+                                files = new List<string> { merged };
+                            }
+                            else
+                            {
+                                files = new List<string>();
+                                // One ExtractPages call per page, each awaited in turn; an empty path
+                                // from a page is left out of the file list instead of failing the run.
+                                foreach (int p in pages)
+                                {
+                                    string name = !string.IsNullOrWhiteSpace(ExtractOutputName)
+                                        ? $"{ExtractOutputName}_p{p}" : $"page_{p}";
+                                    string f = await Task.Run(() =>
+                                        _pdfSplitter.ExtractPages(pdfPath, new List<int> { p }, OutputFolderPath, name));
+                                    if (!string.IsNullOrEmpty(f)) files.Add(f);
+                                    if (_pdfSplitter.IsCancelled) break;
+                                }
+                            }
+                            results.Add(new SplitResult
+                            {
+                                SourceFile = pdfPath, OutputFiles = files,
+                                OutputFileCount = files.Count, Success = files.Count > 0
+                            });
                         }
                         else
                         {
-                            files = new List<string>();
-                            // One ExtractPages call per page, each awaited in turn; an empty path
-                            // from a page is left out of the file list instead of failing the run.
-                            foreach (int p in pages)
-                            {
-                                string name = !string.IsNullOrWhiteSpace(ExtractOutputName)
-                                    ? $"{ExtractOutputName}_p{p}" : $"page_{p}";
-                                string f = await Task.Run(() =>
-                                    _pdfSplitter.ExtractPages(SelectedPdfPath, new List<int> { p }, OutputFolderPath, name));
-                                if (!string.IsNullOrEmpty(f)) files.Add(f);
-                            }
+                            var r = await _pdfSplitter.SplitPdfAsync(
+                                pdfPath, OutputFolderPath,
+                                UseRules ? null : Keyword,
+                                UseRules ? null : RegexPattern,
+                                EnableOCR, progress,
+                                rule: UseRules ? SelectedRule : null);
+                            results.Add(r);
                         }
-                        results = new List<SplitResult> { new SplitResult
-                        {
-                            SourceFile = SelectedPdfPath, OutputFiles = files,
-                            OutputFileCount = files.Count, Success = files.Count > 0
-                        }};
-                    }
-                    else
-                    {
-                        var r = await _pdfSplitter.SplitPdfAsync(
-                            SelectedPdfPath, OutputFolderPath,
-                            UseRules ? null : Keyword,
-                            UseRules ? null : RegexPattern,
-                            EnableOCR, progress,
-                            rule: UseRules ? SelectedRule : null);
-                        results = new List<SplitResult> { r };
+                        // Stop ends the whole run, not only the file in hand.
+                        if (_pdfSplitter.IsCancelled) break;
                     }
                 }
                 else
@@ -571,6 +589,7 @@ namespace PDFToolkit.ViewModels
                     GroupCreateSubfolder, fileProgress);
 
                 results.Add(result);
+                if (_pdfSplitter.IsCancelled) break;
             }
 
             int totalOutput = results.Sum(r => r.OutputFileCount);
@@ -633,6 +652,7 @@ namespace PDFToolkit.ViewModels
                 // order of groups, so index gi maps each result to its department in perGroup.
                 for (int gi = 0; gi < results.Count; gi++)
                     perGroup[gi].Results.Add(results[gi]);
+                if (_pdfSplitter.IsCancelled) break;
             }
 
             int totalOutput = perGroup.Sum(pg => pg.Results.Sum(r => r.OutputFileCount));
@@ -1102,6 +1122,8 @@ namespace PDFToolkit.ViewModels
         }
 
         partial void OnExtractMergeToOneFileChanged(bool value) => OnPropertyChanged(nameof(ExtractSeparateFiles));
+        // Typed into the box as well as stepped: never fewer than 1 page per file.
+        partial void OnPagesPerFileChanged(int value) { if (value < 1) PagesPerFile = 1; }
 
         partial void OnSelectedRuleChoiceChanged(object? value)
         {

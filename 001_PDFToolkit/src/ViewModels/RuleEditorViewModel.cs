@@ -127,9 +127,15 @@ namespace PDFToolkit.ViewModels
 
         public ObservableCollection<GroupPreviewItem> GroupPreview { get; } = new();
 
+        // The rule as it was when the editor opened, for Revert.
+        private readonly RuleDefinition _original;
+
         public RuleEditorViewModel(RuleDefinition rule)
         {
             _rule = rule ?? throw new ArgumentNullException(nameof(rule));
+            _original = rule.Clone();
+            _original.Name = rule.Name;
+            _original.ModifiedDate = rule.ModifiedDate;
             _pdfRenderer = new PdfRenderService();
             _ruleExecutor = new RuleExecutionService();
 
@@ -229,6 +235,30 @@ namespace PDFToolkit.ViewModels
             GroupStatus = value == null
                 ? "Choose the field to group by."
                 : $"Now read the values of “{value.Name}” from the sample PDF.";
+        }
+
+        /// <summary>
+        /// Puts the caller's rule back as it was when the editor opened; the window calls it when
+        /// it closes without OK.
+        /// </summary>
+        public void Revert()
+        {
+            Rule.Name = _original.Name;
+            Rule.Description = _original.Description;
+            Rule.Condition = _original.Condition;
+            Rule.SeparatorMode = _original.SeparatorMode;
+            Rule.SeparatorPageOffset = _original.SeparatorPageOffset;
+            Rule.IsEnabled = _original.IsEnabled;
+            Rule.SamplePdfPath = _original.SamplePdfPath;
+            Rule.FilenamePattern = _original.FilenamePattern;
+            Rule.Grouping = _original.Grouping;
+            Rule.Metadata = _original.Metadata;
+            Rule.Tags.Clear();
+            foreach (var tag in _original.Tags) Rule.Tags.Add(tag);
+            Rule.Macros.Clear();
+            foreach (var macro in _original.Macros) Rule.Macros.Add(macro);
+            // Last, since the setters above move it forward.
+            Rule.ModifiedDate = _original.ModifiedDate;
         }
 
         [RelayCommand]

@@ -17,6 +17,8 @@ public partial class RuleEditorWindow : Window
         InitializeComponent();
         RuleEditorViewModel vm = new(rule);
         DataContext = vm;
+        // Cancel, or closing the window, leaves the caller's rule as it was.
+        Closed += (_, _) => { if (DialogResult != true) vm.Revert(); };
         vm.PropertyChanged += (s, e) =>
         {
             // Only these two properties change whether the overlay is shown. The redraw is run
