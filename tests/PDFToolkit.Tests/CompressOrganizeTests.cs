@@ -96,6 +96,20 @@ public class CompressOrganizeTests
     }
 
     [Fact]
+    public async Task CancelledCompressionSaysCancelled()
+    {
+        var vm = new CompressorViewModel();
+        vm.AddFiles([TestPdf.Staff()]);
+
+        var run = vm.CompressCommand.ExecuteAsync(null);
+        vm.CancelCommand.Execute(null);
+        await run;
+
+        Assert.Equal("Cancelled", Assert.Single(vm.Files).ResultText);
+        Assert.Equal("Cancelled.", vm.StatusText);
+    }
+
+    [Fact]
     public async Task OrganizerSavesPagesInOrderTurnedWithABlankPage()
     {
         var staff = TestPdf.Staff();

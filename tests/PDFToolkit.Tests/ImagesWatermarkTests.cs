@@ -81,12 +81,28 @@ public class ImagesWatermarkTests
         var bitmap = StampAndRender(rotate: 90, WatermarkAnchor.TopRight, tile: false);
 
         // The stamp is 80 × 40 (20 % of the shorter side), 20 pt (5 %) in from the top and right edges.
-        var (minX, minY, maxX, maxY) = RedBounds(bitmap);
+        var (minX, minY, maxX, maxY) = TestPdf.Bounds(bitmap, c => c.Red > 200 && c.Green < 60);
         Assert.Equal((400, 600), (bitmap.Width, bitmap.Height));
         Assert.InRange(minX, 299, 301);
         Assert.InRange(maxX, 378, 380);
         Assert.InRange(minY, 19, 21);
         Assert.InRange(maxY, 58, 60);
+    }
+
+    [Fact]
+    public void TilesRepeatAtTheWindowsDefaultSizeAndSpacing()
+    {
+        using var doc = new PdfDocument();
+        var page = doc.AddPage();
+        var centres = new List<(double, double)>();
+
+        // WatermarkSettings' defaults: 60 % of the page, tiles 60 % apart.
+        WatermarkService.StampPage(page, 2, 0.6, 0, WatermarkAnchor.Center, tile: true, 0.6, behind: false,
+            (g, _) => centres.Add((g.Transform.OffsetX, g.Transform.OffsetY)));
+
+        // A4, a 357 × 179 pt stamp: one column, rows 1.6 stamp heights apart.
+        Assert.Equal(3, centres.Count);
+        Assert.Equal(1.6 * 178.6, centres[1].Item2 - centres[0].Item2, 0);
     }
 
     [Fact]
@@ -120,19 +136,5 @@ public class ImagesWatermarkTests
         using var ms = new MemoryStream();
         doc.Save(ms);
         return PDFtoImage.Conversion.ToImage(ms.ToArray(), 0, options: new PDFtoImage.RenderOptions(Dpi: 72));
-    }
-
-    private static (int MinX, int MinY, int MaxX, int MaxY) RedBounds(SKBitmap bitmap)
-    {
-        int minX = int.MaxValue, minY = int.MaxValue, maxX = -1, maxY = -1;
-        for (var y = 0; y < bitmap.Height; y++)
-            for (var x = 0; x < bitmap.Width; x++)
-            {
-                var c = bitmap.GetPixel(x, y);
-                if (c.Red <= 200 || c.Green >= 60) continue;
-                minX = Math.Min(minX, x); minY = Math.Min(minY, y);
-                maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y);
-            }
-        return (minX, minY, maxX, maxY);
     }
 }

@@ -1,4 +1,6 @@
+using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using UglyToad.PdfPig.Outline;
 using PdfSharp.Pdf.IO;
 using PDFToolkit.Services;
 
@@ -8,13 +10,13 @@ public class SecurityTests
 {
     private static readonly string Dir = Directory.CreateTempSubdirectory("pdft-sec").FullName;
 
-    /// <summary>A two-page PDF; encrypted with AES-256 when a password is given.</summary>
+    /// <summary>A two-page PDF with a bookmark to page 1 holding one to page 2; encrypted with
+    /// AES-256 when a password is given.</summary>
     private static string MakePdf(string name, string user = "", string owner = "")
     {
         var path = Path.Combine(Dir, name);
         using var doc = new PdfDocument();
-        doc.AddPage();
-        doc.AddPage();
+        doc.Outlines.Add("Part", doc.AddPage(), true).Outlines.Add("Sub", doc.AddPage());
         if (owner != "")
         {
             doc.SecuritySettings.UserPassword = user;
@@ -84,6 +86,12 @@ public class SecurityTests
         var info = PdfSecurityService.Inspect(dst);
         Assert.False(info.IsEncrypted);
         Assert.Equal(2, info.PageCount);
+        Assert.All(TestPdf.Texts(dst), t => Assert.Contains(TestPdf.TrialMark, t));
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(dst);
+        Assert.True(pdf.TryGetBookmarks(out var bookmarks));
+        var part = Assert.IsType<DocumentBookmarkNode>(Assert.Single(bookmarks.Roots));
+        var sub = Assert.IsType<DocumentBookmarkNode>(Assert.Single(part.Children));
+        Assert.Equal(("Part", 1, "Sub", 2), (part.Title, part.PageNumber, sub.Title, sub.PageNumber));
     }
 
     [Fact]
@@ -106,6 +114,35 @@ public class SecurityTests
         var texts = TestPdf.Texts(dst, "open");
         Assert.Equal(5, texts.Length);
         Assert.All(texts, t => Assert.Contains(TestPdf.TrialMark, t));
+    }
+
+    [Fact]
+    public async Task TraceTextRunsAlongTheFootOfThePageAsShown()
+    {
+        var src = Path.Combine(Dir, "trace.pdf");
+        using (var doc = new PdfDocument())
+        {
+            var turned = doc.AddPage();
+            turned.Width = XUnit.FromPoint(600); turned.Height = XUnit.FromPoint(800);
+            turned.Rotate = 90;
+            doc.AddPage().CropBox = new PdfRectangle(new XPoint(100, 200), new XPoint(400, 600));
+            doc.Save(src);
+        }
+        var dst = Path.Combine(Dir, "trace-out.pdf");
+
+        var result = await new PdfSecurityService().ProtectAsync(src, dst, new ProtectSettings { PermissionsPassword = "perm", TraceText = "TRACE 0042" });
+
+        Assert.True(result.Success, result.Error);
+        foreach (var (page, width, height) in new[] { (0, 800, 600), (1, 300, 400) })
+        {
+            using var shown = PDFtoImage.Conversion.ToImage(File.ReadAllBytes(dst), page, options: new PDFtoImage.RenderOptions(Dpi: 72));
+            Assert.Equal((width, height), (shown.Width, shown.Height));
+            // Grey text in the bottom 20 pt, centred; the trial mark is red and at the top.
+            var (minX, minY, maxX, maxY) = TestPdf.Bounds(shown, c => c.Red < 220 && Math.Abs(c.Red - c.Green) < 12 && Math.Abs(c.Green - c.Blue) < 12);
+            Assert.InRange(minY, height - 20, height);
+            Assert.InRange(maxY, height - 20, height);
+            Assert.InRange((minX + maxX) / 2.0, width / 2.0 - 3, width / 2.0 + 3);
+        }
     }
 
     [Fact]

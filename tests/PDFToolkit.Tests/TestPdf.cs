@@ -1,6 +1,7 @@
 using System.Text;
 using PdfSharp.Pdf;
 using PdfSharp.Drawing;
+using SkiaSharp;
 
 namespace PDFToolkit.Tests;
 
@@ -53,6 +54,20 @@ internal static class TestPdf
     {
         using var pdf = UglyToad.PdfPig.PdfDocument.Open(path, new UglyToad.PdfPig.ParsingOptions { Password = password });
         return pdf.GetPages().Select(p => p.Text).ToArray();
+    }
+
+    /// <summary>The smallest box holding every pixel that matches.</summary>
+    public static (int MinX, int MinY, int MaxX, int MaxY) Bounds(SKBitmap bitmap, Func<SKColor, bool> match)
+    {
+        int minX = int.MaxValue, minY = int.MaxValue, maxX = -1, maxY = -1;
+        for (var y = 0; y < bitmap.Height; y++)
+            for (var x = 0; x < bitmap.Width; x++)
+            {
+                if (!match(bitmap.GetPixel(x, y))) continue;
+                minX = Math.Min(minX, x); minY = Math.Min(minY, y);
+                maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y);
+            }
+        return (minX, minY, maxX, maxY);
     }
 
     public const string TrialMark = "Made with PDF Toolkit (free trial)";

@@ -109,14 +109,12 @@ public class WatermarkService
     /// shorter side of the page as the reader sees it (crop box, page rotation applied);
     /// <paramref name="aspect"/> is its width over its height. It is turned
     /// <paramref name="rotation"/> degrees anticlockwise and placed at the anchor, or repeated
-    /// across the page with gaps of tileSpacing times the page width, under or over the content.
+    /// across the page with gaps of tileSpacing times the stamp's size, under or over the content.
     /// <paramref name="draw"/> paints the stamp centred on the origin at the size it is given.
     /// </summary>
     public static void StampPage(PdfPage page, double aspect, double sizeOfPage, double rotation,
         WatermarkAnchor anchor, bool tile, double tileSpacing, bool behind, Action<XGraphics, XSize> draw)
     {
-        var box = page.EffectiveCropBoxReadOnly;
-        var turn = (page.Rotate % 360 + 360) % 360;
         var (w, h) = VisibleSize(page);
 
         var side = Math.Min(w, h) * sizeOfPage;
@@ -127,9 +125,30 @@ public class WatermarkService
 
         using var g = XGraphics.FromPdfPage(page,
             behind ? XGraphicsPdfPageOptions.Prepend : XGraphicsPdfPageOptions.Append);
+        TurnToDisplayed(g, page);
+
+        foreach (var centre in Centres(w, h, boundsW, boundsH, anchor, tile, tileSpacing))
+        {
+            var state = g.Save();
+            g.TranslateTransform(centre.X, centre.Y);
+            // XGraphics turns clockwise for positive angles (y points down).
+            g.RotateTransform(-rotation);
+            draw(g, stamp);
+            g.Restore(state);
+        }
+    }
+
+    /// <summary>
+    /// Sets g to draw on the page as displayed (crop box, page rotation applied), x to the right
+    /// and y down from its top-left corner; returns its displayed width and height.
+    /// </summary>
+    public static (double W, double H) TurnToDisplayed(XGraphics g, PdfPage page)
+    {
+        var box = page.EffectiveCropBoxReadOnly;
+        var turn = (page.Rotate % 360 + 360) % 360;
         // PDFsharp draws on the unturned page, x from the left and y down from the page height.
         // Move the origin to the crop box corner that the reader sees top left, and turn with the
-        // page, so the stamp is placed in the page as displayed.
+        // page, so drawing lands in the page as displayed.
         var left = box.X1;
         var top = page.Height.Point - box.Y2;
         var (cornerX, cornerY) = turn switch
@@ -141,16 +160,7 @@ public class WatermarkService
         };
         g.TranslateTransform(cornerX, cornerY);
         g.RotateTransform(-turn);
-
-        foreach (var centre in Centres(w, h, boundsW, boundsH, anchor, tile, tileSpacing))
-        {
-            var state = g.Save();
-            g.TranslateTransform(centre.X, centre.Y);
-            // XGraphics turns clockwise for positive angles (y points down).
-            g.RotateTransform(-rotation);
-            draw(g, stamp);
-            g.Restore(state);
-        }
+        return VisibleSize(page);
     }
 
     private static void Stamp(PdfPage page, WatermarkSettings s, double aspect, Action<XGraphics, XSize> draw) =>
@@ -173,9 +183,9 @@ public class WatermarkService
     {
         if (tile)
         {
-            var gap = tileSpacing * w;
-            var stepX = boundsW + gap;
-            var stepY = boundsH + gap;
+            // The gap is a share of the stamp's own size, so tiles fit at every spacing.
+            var stepX = boundsW * (1 + tileSpacing);
+            var stepY = boundsH * (1 + tileSpacing);
             var nx = (int)((w + boundsW) / 2 / stepX);
             var ny = (int)((h + boundsH) / 2 / stepY);
             for (var iy = -ny; iy <= ny; iy++)

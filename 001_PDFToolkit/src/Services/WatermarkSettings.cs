@@ -48,7 +48,7 @@ public sealed record WatermarkSettings
     /// <summary>Repeat the stamp across the page instead of using <see cref="Anchor"/>.</summary>
     public bool Tile { get; init; }
 
-    /// <summary>Tile gap as a fraction of page width.</summary>
+    /// <summary>Tile gap as a fraction of the stamp's own size.</summary>
     public double TileSpacing { get; init; } = 0.6;
 
     /// <summary>Under the page content (true) or over it (false). Default over it -

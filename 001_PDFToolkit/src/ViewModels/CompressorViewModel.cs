@@ -260,7 +260,7 @@ public partial class CompressorViewModel : ObservableObject, IFileDropTarget
         var done = Files.Where(f => f.Status is CompressFileStatus.Done or CompressFileStatus.AlreadyOptimized).ToList();
         if (done.Count == 0)
         {
-            StatusText = Files.Any(f => f.Status == CompressFileStatus.Failed) ? "Compression failed — see the file list." : "Cancelled.";
+            StatusText = !_cancelRequested && Files.Any(f => f.Status == CompressFileStatus.Failed) ? "Compression failed — see the file list." : "Cancelled.";
             return;
         }
 

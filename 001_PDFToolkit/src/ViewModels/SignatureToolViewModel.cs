@@ -566,7 +566,13 @@ public partial class SignatureToolViewModel : ObservableObject, IFileDropTarget
     }
 
     [RelayCommand]
-    private void SetColor(SignatureColor color) => SelectedColor = color;
+    private void SetColor(SignatureColor color)
+    {
+        // The generated setter skips an unchanged value, while the selected signature may still
+        // have another color.
+        if (SelectedColor == color) OnSelectedColorChanged(color);
+        else SelectedColor = color;
+    }
 
     partial void OnSelectedColorChanged(SignatureColor value)
     {

@@ -163,6 +163,7 @@ namespace PDFToolkit.ViewModels.Splitter
                 Thumbnails[0].IsSelected = true;
                 OnPropertyChanged(nameof(HasFile));
                 OnPropertyChanged(nameof(PageIndicatorText));
+                OnPropertyChanged(nameof(PageSizeText));
 
                 ApplyZoomMode(keepPage: 1);
                 _thumbFirst = 1; _thumbLast = 12;
