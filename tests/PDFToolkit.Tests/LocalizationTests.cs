@@ -1,7 +1,10 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using PDFToolkit.Licensing.Client.Services;
+using PDFToolkit.Services;
 using PDFToolkit.Services.Localization;
+using PDFToolkit.ViewModels;
 
 namespace PDFToolkit.Tests;
 
@@ -24,6 +27,19 @@ public class LocalizationTests
         Assert.Equal(Table["Failed to save: {0}"].Replace("{0}", "disk full"), Loc.T("Failed to save: disk full"));
         Assert.Contains("5 تواقيع", Loc.T("Remove all 5 placed signatures?"));
         Assert.Equal("Nothing like this is in the table", Loc.T("Nothing like this is in the table"));
+    }
+
+    [Fact]
+    public void TextTheCodeSetsIsTranslated()
+    {
+        // The licence badge's label on a trial install.
+        using var licence = new LicensingService(null, Directory.CreateTempSubdirectory("pdft-loc").FullName, @"Software\PDFToolkitTests");
+        Assert.Equal(Table["Free trial"], Loc.T(LicensePresenter.Describe(licence).Label));
+
+        // A line with a count, as the compressor builds it.
+        var compressor = new CompressorViewModel();
+        compressor.AddFiles([TestPdf.Staff(), TestPdf.Staff(), TestPdf.Staff()]);
+        Assert.Equal("ضغط 3 ملفات PDF", Loc.T(compressor.CompressButtonText));
     }
 
     [Fact]
