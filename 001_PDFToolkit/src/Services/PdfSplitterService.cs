@@ -368,7 +368,6 @@ namespace PDFToolkit.Services
             IProgress<int> progress)
         {
             var outputFiles = new List<string>();
-            _fileNaming.Reset();
 
             Directory.CreateDirectory(outputFolder);
 
