@@ -310,10 +310,10 @@ public class IntToBoolConverter : System.Windows.Data.IValueConverter
 
     public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
     {
-        // Only a check (true) writes back; unchecking returns 0.
+        // Only a check (true) writes back; unchecking leaves the source to the newly checked option.
         if (value is bool b && b && parameter != null && int.TryParse(parameter.ToString(), out int p))
             return p;
-        return 0;
+        return System.Windows.Data.Binding.DoNothing;
     }
 }
 

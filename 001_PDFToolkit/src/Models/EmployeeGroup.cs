@@ -64,7 +64,7 @@ public class EmployeeGroup : INotifyPropertyChanged
     public string Id { get => _id; set { _id = value; OnPropertyChanged(); } }
 
     private string _name = "New Group";
-    public string Name { get => _name; set { _name = value; OnPropertyChanged(); } }
+    public string Name { get => _name; set { _name = value; OnPropertyChanged(); OnPropertyChanged(nameof(DisplayName)); } }
 
     private string _description = string.Empty;
     public string Description { get => _description; set { _description = value; OnPropertyChanged(); } }

@@ -96,7 +96,7 @@ public class ArabicTextExtractor : ITextExtractionStrategy
         var detector = new TextBlockDetector();
         PdfTextExtractor.GetTextFromPage(page, detector);
         var pageSize = page.GetPageSize();
-        return detector.MergeChunksAdaptive(pageSize.GetWidth(), pageSize.GetHeight());
+        return detector.MergeChunksAdaptive(pageSize.GetWidth(), pageSize.GetHeight(), pageSize.GetLeft(), pageSize.GetBottom());
     }
 
     // --- Private ---
@@ -128,7 +128,7 @@ public class ArabicTextExtractor : ITextExtractionStrategy
         foreach (var line in lines)
         {
             // One Arabic chunk makes the whole line right-to-left, so Latin words on a mixed line
-            // are also ordered by descending MaxX and reversed.
+            // are also ordered by descending MaxX; only Arabic words are reversed.
             bool hasArabic = line.Any(c => c.IsArabic);
             var ordered = hasArabic
                 ? line.OrderByDescending(c => c.MaxX).ToList()
@@ -177,11 +177,12 @@ public class ArabicTextExtractor : ITextExtractionStrategy
         // would change nothing.
         if (string.IsNullOrWhiteSpace(text) || text.Length < 2) return text;
 
-        // Arabic and Hebrew lines: reverse all characters so text reads correctly.
+        // Arabic words on Arabic and Hebrew lines: reverse their characters so text reads correctly.
         // iText extracts Arabic glyphs in visual order (left-to-right as rendered),
         // but PDF viewers render RTL text right-to-left. Reversing the string
-        // converts visual order to logical order.
-        if (!isArabicLine) return text;
+        // converts visual order to logical order. Latin words and numbers are already in
+        // logical order and stay as they are.
+        if (!isArabicLine || !IsArabicWord(text)) return text;
 
         // Reversal works on UTF-16 code units, so surrogate pairs and combining marks are reversed
         // too. "abc" becomes "cba".
@@ -273,7 +274,7 @@ public class ArabicTextExtractor : ITextExtractionStrategy
         /// Groups chunks into lines, orders each line (right-to-left for Arabic lines),
         /// applies FixCharOrder to every chunk and merges chunks using an ADAPTIVE threshold.
         /// </summary>
-        public List<TextBlockInfo> MergeChunksAdaptive(float pageWidth, float pageHeight)
+        public List<TextBlockInfo> MergeChunksAdaptive(float pageWidth, float pageHeight, float pageLeft, float pageBottom)
         {
             if (_chunks.Count == 0) return new List<TextBlockInfo>();
 
@@ -334,12 +335,13 @@ public class ArabicTextExtractor : ITextExtractionStrategy
                 foreach (var m in merged)
                 {
                     // Y is flipped so 0 is the page top: the chunk top (MaxY) becomes Y1. On an
-                    // 800-high page, MaxY 700 gives Y1 0.125. Values are clamped to 0..1, so text
-                    // partly off the page is cut at the edge.
-                    float x1 = Math.Max(0f, m.MinX / pageWidth);
-                    float y1 = Math.Max(0f, 1f - (m.MaxY / pageHeight));
-                    float x2 = Math.Min(1f, m.MaxX / pageWidth);
-                    float y2 = Math.Min(1f, 1f - (m.MinY / pageHeight));
+                    // 800-high page from 0, MaxY 700 gives Y1 0.125. Positions are taken from the
+                    // page's lower-left corner. Values are clamped to 0..1, so text partly off the
+                    // page is cut at the edge.
+                    float x1 = Math.Max(0f, (m.MinX - pageLeft) / pageWidth);
+                    float y1 = Math.Max(0f, 1f - ((m.MaxY - pageBottom) / pageHeight));
+                    float x2 = Math.Min(1f, (m.MaxX - pageLeft) / pageWidth);
+                    float y2 = Math.Min(1f, 1f - ((m.MinY - pageBottom) / pageHeight));
                     var block = new TextBlockInfo
                     {
                         X1 = x1, Y1 = y1, X2 = x2, Y2 = y2,

@@ -35,7 +35,17 @@ namespace PDFToolkit.Services
             _jsonOptions.Converters.Add(new JsonStringEnumConverter());
         }
 
-        public Task<List<EmployeeGroup>> LoadGroupsAsync() => Task.Run(LoadGroups);
+        /// <summary>A groups.json that cannot be read shows as no groups here; LoadGroups itself
+        /// throws then, so a save never writes over it.</summary>
+        public Task<List<EmployeeGroup>> LoadGroupsAsync() => Task.Run(() =>
+        {
+            try { return LoadGroups(); }
+            catch (Exception ex)
+            {
+                Logger.Instance.Log("Error loading employee groups: " + ex.Message, LogLevel.Error);
+                return new List<EmployeeGroup>();
+            }
+        });
 
         public List<EmployeeGroup> LoadGroups()
         {
@@ -57,7 +67,7 @@ namespace PDFToolkit.Services
                 Logger.Instance.Log("groups.json could not be read (" + ex.Message + "); kept as " + backup, LogLevel.Error);
                 return new List<EmployeeGroup>();
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
             {
                 Logger.Instance.Log("Error loading employee groups: " + ex.Message, LogLevel.Error);
                 return new List<EmployeeGroup>();

@@ -84,8 +84,8 @@ namespace PDFToolkit.Services
             // Second check: disk existence (safety net for edge cases like partial result saves)
             var filePath = Path.Combine(outputFolder, fileName + ".pdf");
             // The disk loop also covers files left from earlier runs that the in-memory set,
-            // cleared by Reset, no longer knows about.
-            while (File.Exists(filePath))
+            // cleared by Reset, no longer knows about, and keeps skipping names already handed out.
+            while (File.Exists(filePath) || _usedFileNames.Contains(fileName))
             {
                 fileName = $"{baseName}_{counter:D2}";
                 counter++;

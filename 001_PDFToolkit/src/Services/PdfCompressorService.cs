@@ -122,11 +122,13 @@ public class PdfCompressorService
     private void Compress(string src, string dst, CompressionSettings s,
                           IProgress<int>? progress, CancellationToken token, CompressResult result)
     {
-        var reader = new PdfReader(src).SetUnethicalReading(true);
+        // Reader and writer are disposed on their own too, so a source the document cannot open
+        // leaves no handle on either file.
+        using var reader = new PdfReader(src).SetUnethicalReading(true);
         var props = new WriterProperties()
             .SetFullCompressionMode(true) // object and xref streams
             .SetCompressionLevel(9);
-        var writer = new PdfWriter(dst, props);
+        using var writer = new PdfWriter(dst, props);
         writer.SetSmartMode(true);
         using var doc = new PdfDocument(reader, writer, new StampingProperties().PreserveEncryption());
 

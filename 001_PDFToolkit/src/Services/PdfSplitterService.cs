@@ -102,6 +102,7 @@ namespace PDFToolkit.Services
 
                     if (splitPoints.Any())
                     {
+                        result.TotalPages = GetPageCount(pdfPath);
                         // When the opened rule carries a grouping, each split point is routed
                         // into a named folder/file instead of a flat Document_NNNN.pdf output.
                         if (rule.Grouping?.Enabled == true && !string.IsNullOrWhiteSpace(rule.Grouping.Field))

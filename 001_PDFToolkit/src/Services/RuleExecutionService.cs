@@ -174,9 +174,9 @@ public class RuleExecutionService
         }
         catch (Exception ex)
         {
-            // Any exception returns whatever splitPoints held at that moment. This can be a partly
-            // filled list, with no filenames yet.
+            // Any exception returns no split points, never a partly filled list without filenames.
             Logger.Instance.Log($"Error analyzing PDF: {ex.Message}", LogLevel.Error);
+            splitPoints.Clear();
         }
 
         return splitPoints;
@@ -632,15 +632,16 @@ public class RuleExecutionService
         {
             var split = splits[i];
             // The fixed keys are set after copying TagValues, so they replace any tag values
-            // stored under the same names. "splittag" and "tagname" come from the dictionary's
+            // stored under the same names. "splittag" and "tagname" keep the values a per-page
+            // split already holds under those keys; otherwise they come from the dictionary's
             // first entry, which follows insertion order only as long as nothing has been removed.
             var allValues = new Dictionary<string, string>(split.TagValues)
             {
                 ["pagebegin"] = split.StartPage.ToString(),
                 ["pageend"] = split.EndPage.ToString(),
                 ["original"] = originalFilename,
-                ["splittag"] = split.TagValues.FirstOrDefault().Value ?? string.Empty,
-                ["tagname"] = split.TagValues.FirstOrDefault().Key ?? string.Empty
+                ["splittag"] = split.TagValues.GetValueOrDefault("splittag", split.TagValues.FirstOrDefault().Value ?? string.Empty),
+                ["tagname"] = split.TagValues.GetValueOrDefault("tagname", split.TagValues.FirstOrDefault().Key ?? string.Empty)
             };
 
             // i + 1 gives a 1-based sequence number for each part, in list order.

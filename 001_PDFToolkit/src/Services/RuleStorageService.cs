@@ -177,11 +177,11 @@ public class RuleStorageService
     public Task SaveRulesAsync(List<RuleDefinition> rules)
     {
         // Unlike loading, save failures are rethrown to the caller after logging.
+        // Snapshot the list before leaving the caller's thread, so later changes by the caller
+        // do not affect what gets written.
+        var snapshot = rules.ToList();
         return Task.Run(() =>
         {
-            // Snapshot the list so later changes by the caller do not affect
-            // what gets written.
-            var snapshot = rules.ToList();
             try
             {
                 Locked(() => { WriteCore(snapshot); return true; });

@@ -79,7 +79,8 @@ namespace PDFToolkit.Services
                 catch
                 {
                     // A file that can't be read or decoded is removed so the next lookup misses
-                    // instead of failing again.
+                    // instead of failing again, and its bytes are not kept in memory.
+                    ClearCache();
                     try { File.Delete(cachePath); } catch { }
                 }
             }

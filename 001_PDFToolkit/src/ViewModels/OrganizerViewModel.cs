@@ -532,7 +532,10 @@ public partial class OrganizerViewModel : ObservableObject, IFileDropTarget
     {
         if (page == null) return;
         if (!ReferenceEquals(PreviewPage, page))
-            PreviewZoom = 0;       // each page starts at "fit"
+        {
+            PreviewZoom = 0;       // each page starts at "fit", showing its own thumbnail first
+            PreviewImage = null;
+        }
 
         PreviewPage = page;
         OnPropertyChanged(nameof(PreviewTitle));
@@ -575,7 +578,7 @@ public partial class OrganizerViewModel : ObservableObject, IFileDropTarget
 
         PreviewWidth = imgW;
         PreviewHeight = imgH;
-        if (page.IsBlank) { PreviewImage = null; return; }
+        if (page.IsBlank) { PreviewImage = null; PreviewRendering = false; return; }
 
         PreviewRendering = true;
         await Task.Delay(60);    // trim fast repeat zooms — each step renders a bigger picture

@@ -666,7 +666,9 @@ public partial class PdfToImageViewModel : ObservableObject, IFileDropTarget
     public static HashSet<int>? ParseRange(string text, int max)
     {
         var result = new HashSet<int>();
-        // Both the Latin comma and the Arabic comma separate parts, as do ';' and spaces.
+        // Both the Latin comma and the Arabic comma separate parts, as do ';' and spaces; spaces
+        // around a dash are dropped first, so "1 - 5" stays one range.
+        text = System.Text.RegularExpressions.Regex.Replace(text, @"\s*([-–])\s*", "$1");
         foreach (var raw in text.Split(new[] { ',', '،', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var part = raw.Trim();

@@ -117,6 +117,7 @@ namespace PDFToolkit.ViewModels
 
         private List<SplitPoint>? _lastSplits;
         private bool _refreshingFields;
+        private int _textBlocksVersion;
 
         public sealed class GroupPreviewItem
         {
@@ -506,8 +507,9 @@ namespace PDFToolkit.ViewModels
             {
                 IsLoadingPreview = true;
                 // Page count is set before rendering, because the page range checks and the
-                // next/last commands depend on it.
+                // next/last commands depend on it; a new sample starts at its first page.
                 TotalPages = _pdfRenderer.GetPageCount(SamplePdfPath);
+                CurrentPageNumber = 1;
                 await UpdatePreviewImageAsync();
             }
             catch (Exception ex)
@@ -846,7 +848,9 @@ namespace PDFToolkit.ViewModels
         public async Task RefreshTextBlocksAsync()
         {
             // Old blocks are cleared before the early return, so switching to a page or sample
-            // with no text never leaves the previous page's boxes showing.
+            // with no text never leaves the previous page's boxes showing. Only the latest of
+            // overlapping refreshes fills the list.
+            int version = ++_textBlocksVersion;
             TextBlocks.Clear();
             HasTextBlocks = false;
             if (string.IsNullOrWhiteSpace(SamplePdfPath) || CurrentPageNumber < 1) return;
@@ -855,6 +859,7 @@ namespace PDFToolkit.ViewModels
                 // Text extraction runs on a worker thread. The collection is filled after the
                 // await, back on the calling context the UI binds to.
                 var blocks = await Task.Run(() => _pdfRenderer.GetTextBlocks(SamplePdfPath, CurrentPageNumber));
+                if (version != _textBlocksVersion) return;
                 // Each block's text is replaced by its sanitized form before display, and that
                 // sanitized text is what a new tag or macro is created from.
                 foreach (var b in blocks) { b.Text = b.SanitizedText(); TextBlocks.Add(b); }

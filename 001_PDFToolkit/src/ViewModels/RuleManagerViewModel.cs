@@ -231,10 +231,19 @@ namespace PDFToolkit.ViewModels
 
                 if (result != MessageBoxResult.Yes) return;
 
-                _groupStorage.DeleteGroup(group.Id);
-                Groups.Remove(group);
-                RebuildItems();
-                _logger.Success($"Deleted group rule: {group.Name}");
+                try
+                {
+                    _groupStorage.DeleteGroup(group.Id);
+                    Groups.Remove(group);
+                    RebuildItems();
+                    _logger.Success($"Deleted group rule: {group.Name}");
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error($"Failed to delete rule: {ex.Message}", ex);
+                    AppMessage.Show($"Failed to delete rule: {ex.Message}", "Error",
+                        MessageBoxButton.OK, MessageBoxImage.Error);
+                }
                 return;
             }
 
@@ -274,12 +283,21 @@ namespace PDFToolkit.ViewModels
         {
             if (SelectedGroup != null)
             {
-                // Exact copy of the group rule
-                var copy = SelectedGroup.Clone(newId: true);
-                _groupStorage.SaveGroup(copy);
-                Groups.Add(copy);
-                RebuildItems(copy);
-                _logger.Success($"Duplicated group rule: {copy.Name}");
+                try
+                {
+                    // Exact copy of the group rule
+                    var copy = SelectedGroup.Clone(newId: true);
+                    _groupStorage.SaveGroup(copy);
+                    Groups.Add(copy);
+                    RebuildItems(copy);
+                    _logger.Success($"Duplicated group rule: {copy.Name}");
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error($"Failed to duplicate rule: {ex.Message}", ex);
+                    AppMessage.Show($"Failed to duplicate rule: {ex.Message}", "Error",
+                        MessageBoxButton.OK, MessageBoxImage.Error);
+                }
                 return;
             }
 
@@ -290,12 +308,12 @@ namespace PDFToolkit.ViewModels
                 // Clone the rule
                 var duplicatedRule = SelectedRule.Clone();
 
+                // Save first, so a copy that storage lacks is never listed
+                await SaveRuleAsync(duplicatedRule);
+
                 // Add to collection
                 Rules.Add(duplicatedRule);
                 RebuildItems(duplicatedRule);
-
-                // Save
-                await SaveRuleAsync(duplicatedRule);
 
                 _logger.Success($"Duplicated rule: {duplicatedRule.Name}");
             }
@@ -321,10 +339,19 @@ namespace PDFToolkit.ViewModels
 
                 if (saveDialog.ShowDialog() == true)
                 {
-                    // For groups, the export filter offers only .json.
-                    _groupStorage.ExportGroup(SelectedGroup, saveDialog.FileName);
-                    AppMessage.Show($"Group rule exported successfully to:\n{saveDialog.FileName}",
-                        "Export Success", MessageBoxButton.OK, MessageBoxImage.Information);
+                    try
+                    {
+                        // For groups, the export filter offers only .json.
+                        _groupStorage.ExportGroup(SelectedGroup, saveDialog.FileName);
+                        AppMessage.Show($"Group rule exported successfully to:\n{saveDialog.FileName}",
+                            "Export Success", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Error($"Failed to export rule: {ex.Message}", ex);
+                        AppMessage.Show($"Failed to export rule: {ex.Message}", "Error",
+                            MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
                 return;
             }

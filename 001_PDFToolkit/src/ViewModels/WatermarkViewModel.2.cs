@@ -416,7 +416,9 @@ namespace PDFToolkit.ViewModels
             if (first == _previewPdfPath) return;
             _previewPdfPath = first;
             // Clearing the old state before the read means a failed load shows no preview from the
-            // previous first file.
+            // previous first file; a render of it still running is dropped.
+            _previewVersion++;
+            IsPreviewBusy = false;
             _previewPdf = null;
             PreviewImage = null;
             PreviewPageCount = 0;
@@ -433,6 +435,8 @@ namespace PDFToolkit.ViewModels
                     // page count bounds the page stepper and the page-range check.
                     return (bytes, doc.GetNumberOfPages());
                 });
+                // A read of a file that is no longer first is dropped; the newer load shows its own.
+                if (first != _previewPdfPath) return;
                 _previewPdf = read.bytes;
                 PreviewPageCount = read.Item2;
                 // Resetting to page 1 keeps PreviewPage inside the page count of the newly loaded
@@ -442,7 +446,7 @@ namespace PDFToolkit.ViewModels
             }
             catch (Exception ex)
             {
-                PreviewError = "Preview unavailable: " + ex.Message;
+                if (first == _previewPdfPath) PreviewError = "Preview unavailable: " + ex.Message;
             }
         }
 

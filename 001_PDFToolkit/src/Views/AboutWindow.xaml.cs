@@ -18,6 +18,7 @@ namespace PDFToolkit.Views;
 public partial class AboutWindow : Window
 {
     private bool _keyVisible;
+    private SizeChangedEventHandler? _periodBarSized;
 
     public AboutWindow()
     {
@@ -218,9 +219,11 @@ public partial class AboutWindow : Window
 
                 PeriodFill.Background = B(soon ? 0xF59E0Bu : 0x3F51B5u);
                 // SizeChanged re-scales the fill when the bar gets its real width after layout.
-                // Each refresh of the panel adds one more handler here, and an older one still
-                // holds the ratio it was created with.
-                PeriodBar.SizeChanged += (_, _) => PeriodFill.Width = PeriodBar.ActualWidth * used;
+                // Each refresh of the panel replaces the previous handler, which held the ratio it
+                // was created with.
+                PeriodBar.SizeChanged -= _periodBarSized;
+                _periodBarSized = (_, _) => PeriodFill.Width = PeriodBar.ActualWidth * used;
+                PeriodBar.SizeChanged += _periodBarSized;
                 // ActualWidth is 0 before the first layout pass, so this line alone can leave the
                 // fill empty; the SizeChanged handler above covers that case.
                 PeriodFill.Width = PeriodBar.ActualWidth * used;

@@ -206,7 +206,7 @@ public static class Loc
         // This succeeds only when punctuation was actually stripped. "Open…" finds "Open" and
         // returns its translation followed by "…". A trailing "..." becomes "…".
         if (bare.Length > 0 && bare.Length < key.Length && _exact.TryGetValue(bare, out string? t2))
-            return t2 + key.Substring(bare.Length).Replace("...", "…");
+            return Keep(text, t2 + key.Substring(bare.Length).Replace("...", "…"));
 
         return null;
     }

@@ -302,7 +302,21 @@ public static class LocalizationHook
     private static void Listen(Window owner, DependencyPropertyDescriptor desc, object target, System.EventHandler handler)
     {
         desc.AddValueChanged(target, handler);
-        AddCleanup(owner, () => desc.RemoveValueChanged(target, handler));
+        System.Action remove = () => desc.RemoveValueChanged(target, handler);
+        AddCleanup(owner, remove);
+        // An element taken out of the window drops its subscription and cleanup at once, and is
+        // marked unvisited, so the next walk hooks it again if it comes back.
+        RoutedEventHandler? unloaded = null;
+        unloaded = (_, _) =>
+        {
+            if (target is FrameworkElement fe) fe.Unloaded -= unloaded;
+            if (target is FrameworkContentElement fce) fce.Unloaded -= unloaded;
+            remove();
+            if (_cleanups.TryGetValue(owner, out var list)) list.Remove(remove);
+            ((DependencyObject)target).ClearValue(VisitedProperty);
+        };
+        if (target is FrameworkElement e) e.Unloaded += unloaded;
+        if (target is FrameworkContentElement ce) ce.Unloaded += unloaded;
     }
 
     private static void AddCleanup(Window w, System.Action a)

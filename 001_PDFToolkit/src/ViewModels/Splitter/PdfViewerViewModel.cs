@@ -423,6 +423,8 @@ namespace PDFToolkit.ViewModels.Splitter
             finally
             {
                 _pumping = false;
+                // A document opened while this loop ran was turned away by the guard; render it now.
+                if (version != _docVersion) _ = PumpRenderQueueAsync();
             }
         }
 
@@ -491,7 +493,12 @@ namespace PDFToolkit.ViewModels.Splitter
                     catch { next.Failed = true; }
                 }
             }
-            finally { _thumbPumping = false; }
+            finally
+            {
+                _thumbPumping = false;
+                // As for pages: a document opened meanwhile gets its thumbnails now.
+                if (version != _docVersion) _ = PumpThumbnailsAsync();
+            }
         }
 
         // ==================== Print ====================
