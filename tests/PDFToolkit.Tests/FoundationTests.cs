@@ -97,6 +97,31 @@ public class FoundationTests : IDisposable
     }
 
     [Fact]
+    public void LatinWordsAndNumbersOnAnArabicLineKeepTheirOrder()
+    {
+        // F2 draws "AB" as the Arabic letters alef and lam, in the order a viewer shows them.
+        var doc = TestPdf.New(0, 1, ("Ali 123", 100, 700));
+        var arabic = new PdfDictionary(doc);
+        arabic.Elements.SetName("/Type", "/Font");
+        arabic.Elements.SetName("/Subtype", "/Type1");
+        arabic.Elements.SetName("/BaseFont", "/Helvetica");
+        var encoding = new PdfDictionary(doc);
+        encoding.Elements["/Differences"] = new PdfArray(doc, new PdfInteger(65), new PdfName("/uni0627"), new PdfName("/uni0644"));
+        arabic.Elements["/Encoding"] = encoding;
+        doc.Internals.AddObject(arabic);
+        ((PdfDictionary)doc.Pages[0].Resources.Elements.GetDictionary("/Font")!).Elements["/F2"] = arabic.Reference;
+        doc.Pages[0].Contents.AppendContent().CreateStream("BT /F2 12 Tf 400 700 Td (AB) Tj ET\n"u8.ToArray());
+        var path = Save(doc);
+
+        var text = new PdfRenderService().GetTextFromRectangleNormalized(path, 1, 0, 0, 1, 0.2, false);
+        using var pdf = new iText.Kernel.Pdf.PdfDocument(new iText.Kernel.Pdf.PdfReader(path));
+        var blocks = ArabicTextExtractor.ExtractBlocks(pdf.GetPage(1));
+
+        Assert.Equal("\u0644\u0627 Ali 123", text);
+        Assert.Equal(["\u0644\u0627", "Ali 123"], blocks.Select(b => b.Text));
+    }
+
+    [Fact]
     public void BlankPageIsBlankAndTextPageIsNot()
     {
         var path = Save(TestPdf.New(0, 1));

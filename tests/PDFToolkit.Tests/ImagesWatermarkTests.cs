@@ -1,6 +1,7 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PDFToolkit.Services;
+using PDFToolkit.ViewModels;
 using SkiaSharp;
 
 namespace PDFToolkit.Tests;
@@ -23,6 +24,12 @@ public class ImagesWatermarkTests
         WatermarkService.SelectPages("2-7", 4, out var error);
 
         Assert.Equal("Page 7 exceeds document (4 pages).", error);
+    }
+
+    [Fact]
+    public void TypedRangeWithSpacesAroundTheDashSelectsThatRange()
+    {
+        Assert.Equal(new[] { 2, 3, 4, 7 }, PdfToImageViewModel.ParseRange("2 - 4, 7", 9)!.Order());
     }
 
     [Theory]

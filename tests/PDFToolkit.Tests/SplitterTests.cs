@@ -200,6 +200,54 @@ public class SplitterTests
     }
 
     [Fact]
+    public void NamesStayUniqueWhenTheBaseNameIsLeftOnDiskFromAnEarlierRun()
+    {
+        var dir = Directory.CreateTempSubdirectory("pdft-names").FullName;
+        File.WriteAllText(Path.Combine(dir, "Ali.pdf"), "");
+        var naming = new FileNamingService();
+
+        Assert.Equal(["Ali_01", "Ali_02"], new[] { naming.GenerateUniqueFileName(dir, "Ali", 1), naming.GenerateUniqueFileName(dir, "Ali", 2) });
+    }
+
+    [Fact]
+    public async Task PerPageSplitNamesTheTagItFound()
+    {
+        var rule = EmployeeRule();
+        rule.Condition = SplitCondition.EveryOccurrence;
+        rule.FilenamePattern.Pattern = "{tagname}-{splittag}";
+
+        var splits = await new RuleExecutionService().AnalyzePdfAsync(TestPdf.Staff(), rule);
+
+        Assert.Equal(["Employee-Alice.pdf", "Employee-Alice.pdf", "Employee-Bob.pdf", "Employee-Carol.pdf", "Employee-Carol.pdf"],
+            splits.Select(s => s.SuggestedFilename));
+    }
+
+    [Fact]
+    public async Task OverlappingTextBlockRefreshesListEachBlockOnce()
+    {
+        var vm = new RuleEditorViewModel(EmployeeRule()) { SamplePdfPath = TestPdf.Staff() };
+
+        await Task.WhenAll(vm.RefreshTextBlocksAsync(), vm.RefreshTextBlocksAsync());
+
+        Assert.Equal(["Employee: Alice", "Emp No: 100101", "Office: Riyadh"], vm.TextBlocks.Select(b => b.Text));
+    }
+
+    [Fact]
+    public void SavingAGroupWhileGroupsFileCannotBeReadKeepsTheSavedGroups()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("pdft-config").FullName);
+        var storage = new EmployeeGroupStorageService();
+        storage.SaveGroup(new EmployeeGroup { Name = "Sales" });
+        storage.SaveGroup(new EmployeeGroup { Name = "Finance" });
+        var file = Path.Combine(storage.GetGroupsDirectory(), "groups.json");
+
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => storage.SaveGroup(new EmployeeGroup { Name = "New" }));
+
+        Assert.Equal(["Sales", "Finance"], storage.LoadGroups().Select(g => g.Name));
+    }
+
+    [Fact]
     public void PagesPerFileStaysAtOneOrMore()
     {
         var vm = new MainViewModel { PagesPerFile = 0 };
