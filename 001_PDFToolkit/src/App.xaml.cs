@@ -23,8 +23,8 @@ public partial class App : Application
 
     protected override async void OnStartup(StartupEventArgs e)
     {
-        WindowFitter.Register();     // #9 – shrink oversized windows to the screen
-        Loc.Init(AppSettings.Load().Language);   // #12 – must be before any window is created
+        WindowFitter.Register();     // shrink oversized windows to the screen
+        Loc.Init(AppSettings.Load().Language);   // must be before any window is created
         LocalizationHook.Register();
 
         DispatcherUnhandledException += (s, args) =>
