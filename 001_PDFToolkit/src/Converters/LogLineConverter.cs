@@ -59,7 +59,7 @@ namespace PDFToolkit.Converters
                     // get the slate color.
                     return m.Groups["l"].Value switch
                     {
-                        "SUCCESS" => (Brush)Ok,
+                        "SUCCESS" => Ok,
                         "WARN" => Warn,
                         "ERROR" => Err,
                         _ => Info,
