@@ -51,8 +51,8 @@ public static class LocalizationHook
     public static FontFamily ArabicFont { get; private set; } = new("Segoe UI");
 
     /// <summary>Left-to-right marks placed around number-like text.</summary>
-    private const string Lri = "\u200E";
-    private const string Pdi = "\u200E";
+    private const string LrmBefore = "\u200E";
+    private const string LrmAfter = "\u200E";
 
     public static void Register()
     {
@@ -276,14 +276,14 @@ public static class LocalizationHook
         }
         // Untranslatable number/symbol-only strings sit near punctuation with weak bidi
         // (e.g. "65.6%," rendered in an RTL flow).  Wrap them in left-to-right marks.
-        if (NumberLike(text)) d.SetCurrentValue(p, Lri + text + Pdi);
+        if (NumberLike(text)) d.SetCurrentValue(p, LrmBefore + text + LrmAfter);
     }
 
     private static bool NumberLike(string s)
     {
         // Text that already starts with the mark is not wrapped again, so repeated change events
         // cannot keep nesting marks. Strings over 40 characters are treated as prose.
-        if (s.StartsWith(Lri, System.StringComparison.Ordinal) || s.Length > 40) return false;
+        if (s.StartsWith(LrmBefore, System.StringComparison.Ordinal) || s.Length > 40) return false;
         bool hasNum = false, hasSymbol = false;
         foreach (char c in s)
         {
