@@ -7,7 +7,6 @@ using iText.Kernel.Pdf;
 using PDFtoImage;
 using PDFToolkit.Utils;
 using SkiaSharp;
-using SKSafeFrame = System.Windows.Media.Imaging.BitmapFrame;
 
 namespace PDFToolkit.Services;
 
@@ -354,7 +353,7 @@ public class PdfToImageService
         // JPEG has no alpha channel regardless of what the caller asked for.
         var effective = s.Format == ImageExportFormat.Jpeg ? s with { TransparentBackground = false } : s;
 
-        encoder.Frames.Add(SKSafeFrame.Create(ToBitmapSource(bmp, dpi, effective)));
+        encoder.Frames.Add(BitmapFrame.Create(ToBitmapSource(bmp, dpi, effective)));
         using var ms = new MemoryStream();
         encoder.Save(ms);
         return ms.ToArray();
