@@ -26,7 +26,7 @@ public partial class PageThumb : ObservableObject
         // Uses the smaller of the two scale factors so the page keeps its aspect ratio and fits
         // both limits; a 612 × 792 page gives s ≈ 0.2146, so 131 × 170. A zero width or height
         // gives an infinite factor.
-        double s = Math.Min(132 / wPts, 170 / hPts);
+        double s = Math.Min(PdfToImageViewModel.ThumbMaxW / wPts, PdfToImageViewModel.ThumbMaxH / hPts);
         ThumbWidth = Math.Round(wPts * s);
         ThumbHeight = Math.Round(hPts * s);
     }
