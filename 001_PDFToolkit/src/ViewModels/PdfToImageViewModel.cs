@@ -722,8 +722,8 @@ public partial class PdfToImageViewModel : ObservableObject, IFileDropTarget
             var (thumb, w, h, frames) = await Task.Run(() =>
             {
                 var t = ImageToPdfService.LoadThumbnail(item.Path, 320);
-                var (pw, phh, pf) = ImageToPdfService.ReadInfo(item.Path);
-                return (t, pw, phh, pf);
+                var (pw, ph, pf) = ImageToPdfService.ReadInfo(item.Path);
+                return (t, pw, ph, pf);
             });
             item.Thumbnail = thumb;
             // The size and page count go before whatever InfoText already held. The frame count is
