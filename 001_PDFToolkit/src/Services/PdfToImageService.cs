@@ -85,8 +85,8 @@ public class PdfToImageService
                 // The rendered image's own width/height follow the page's /Rotate, not the raw
                 // box order — account for it so each page's pixel budget matches what
                 // ToImage will actually produce.
-                var rotation = page.GetRotation() % 180 != 0;
-                boxes.Add(rotation
+                var rotated = page.GetRotation() % 180 != 0;
+                boxes.Add(rotated
                     ? ((double)box.GetHeight(), (double)box.GetWidth())
                     : ((double)box.GetWidth(), (double)box.GetHeight()));
             }
