@@ -478,7 +478,7 @@ namespace PDFToolkit.ViewModels.Splitter
 
                     var p = Pages[next.PageNumber - 1];
                     // Decode straight to thumbnail size — a full-page bitmap per thumbnail exhausts memory on big documents.
-                    int pixelW = (int)Math.Round(120 * DpiScale);
+                    int pixelW = (int)Math.Round(PageThumbnailItem.TileWidth * DpiScale);
                     int pixelH = (int)Math.Round(next.TileHeight * DpiScale);
                     // The DPI has a floor of 10 so that very large pages still get a usable render
                     // setting at thumbnail width.
