@@ -295,9 +295,9 @@ public partial class CompressorViewModel : ObservableObject, IFileDropTarget
     {
         // Reveal the first file that has an output. Files that failed never have an output path
         // set here.
-        var out0 = Files.FirstOrDefault(f => !string.IsNullOrEmpty(f.OutputPath))?.OutputPath;
-        if (out0 == null) return;
-        try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + out0 + "\""); } catch { }
+        var firstOutput = Files.FirstOrDefault(f => !string.IsNullOrEmpty(f.OutputPath))?.OutputPath;
+        if (firstOutput == null) return;
+        try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + firstOutput + "\""); } catch { }
     }
 
     [RelayCommand]
