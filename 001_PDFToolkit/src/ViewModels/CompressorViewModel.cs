@@ -135,16 +135,16 @@ public partial class CompressorViewModel : ObservableObject, IFileDropTarget
     {
         // Preset levels supply their own DPI, quality and threshold. Custom uses only the user's
         // DPI and quality and leaves DownsampleThreshold at the type's default.
-        var b = Level != CompressionLevel.Custom
+        var baseSettings = Level != CompressionLevel.Custom
             ? CompressionSettings.For(Level)
             : new CompressionSettings { TargetDpi = CustomDpi, JpegQuality = CustomQuality };
         // Rebuild the settings so the grayscale and hidden-data toggles apply at every level, not
         // only at Custom.
         return new CompressionSettings
         {
-            TargetDpi = b.TargetDpi,
-            JpegQuality = b.JpegQuality,
-            DownsampleThreshold = b.DownsampleThreshold,
+            TargetDpi = baseSettings.TargetDpi,
+            JpegQuality = baseSettings.JpegQuality,
+            DownsampleThreshold = baseSettings.DownsampleThreshold,
             ConvertToGrayscale = ConvertToGrayscale,
             RemoveExtras = RemoveHiddenData
         };
