@@ -1,10 +1,10 @@
 namespace PDFToolkit.ViewModels;
 
+/// <summary>
+/// The state of a single file in a protect or unlock batch.
+/// </summary>
 public enum SecurityFileStatus
 {
-    /// <summary>
-    /// The state of a single file in a protect or unlock batch.
-    /// </summary>
     Ready,
     Working,
     Done,

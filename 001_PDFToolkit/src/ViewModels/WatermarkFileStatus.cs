@@ -1,10 +1,10 @@
 namespace PDFToolkit.ViewModels;
 
+/// <summary>
+/// The state of a single file in a watermark batch.
+/// </summary>
 public enum WatermarkFileStatus
 {
-    /// <summary>
-    /// The state of a single file in a watermark batch.
-    /// </summary>
     Waiting,
     Working,
     Done,
