@@ -208,7 +208,7 @@ namespace PDFToolkit.ViewModels
             // The preview uses the first member as its sample, with fallback text for any field
             // that is blank, for example "{name} - {group}" becoming "<name> - <group>.pdf".
             // Replacements are case-insensitive, and ".pdf" is always appended.
-            var pattern = string.IsNullOrWhiteSpace(Group.FilenamePattern) ? "{name} - {group}" : Group.FilenamePattern;
+            var pattern = string.IsNullOrWhiteSpace(Group.FilenamePattern) ? EmployeeGroup.DefaultFilenamePattern : Group.FilenamePattern;
             var groupName = string.IsNullOrWhiteSpace(Group.Name) ? "الدائرة" : Group.Name;
 
             FilenamePreview = pattern
