@@ -232,10 +232,10 @@ namespace PDFToolkit.ViewModels
         [RelayCommand]
         private void AddBulkMembers()
         {
-            var parsed = global::PDFToolkit.Services.EmployeeGroupStorageService.ParseMembers(BulkInputText, BulkNumbersAreIds);
+            var parsed = EmployeeGroupStorageService.ParseMembers(BulkInputText, BulkNumbersAreIds);
             if (parsed.Count == 0)
             {
-                BulkResultMessage = PDFToolkit.Services.Localization.Loc.T("No numbers found — paste one number per line.");
+                BulkResultMessage = Loc.T("No numbers found — paste one number per line.");
                 return;
             }
 
@@ -254,8 +254,8 @@ namespace PDFToolkit.ViewModels
             }
 
             BulkResultMessage = skipped > 0
-                ? PDFToolkit.Services.Localization.Loc.T("✓ Added {0} · skipped {1} duplicates", added, skipped)
-                : PDFToolkit.Services.Localization.Loc.T("✓ Added {0} employees", added);
+                ? Loc.T("✓ Added {0} · skipped {1} duplicates", added, skipped)
+                : Loc.T("✓ Added {0} employees", added);
             // The input box is cleared only after a successful parse. When nothing parses, the
             // text is kept so the user can correct it.
             BulkInputText = string.Empty;
