@@ -274,8 +274,7 @@ namespace PDFToolkit.ViewModels
             try
             {
                 // Normalise CSV/TSV columns by merging them into the bulk editor
-                var text = string.Join(Environment.NewLine, File.ReadAllLines(dlg.FileName).Select(l => l.Replace(',', '\t').Replace(';', '\t')));
-                BulkInputText = text;
+                BulkInputText = string.Join(Environment.NewLine, File.ReadAllLines(dlg.FileName).Select(l => l.Replace(',', '\t').Replace(';', '\t')));
                 // The import reuses the bulk path, so the selected ID or employee-number mode and
                 // the duplicate skipping also apply to files.
                 AddBulkMembers();
