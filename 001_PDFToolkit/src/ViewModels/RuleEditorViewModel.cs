@@ -615,10 +615,10 @@ namespace PDFToolkit.ViewModels
                 return;
             }
 
-            var (v, errs) = Rule.Validate();
-            if (!v)
+            var (valid, errors) = Rule.Validate();
+            if (!valid)
             {
-                AppMessage.Show("The rule can't run yet:\n\n• " + string.Join("\n• ", errs),
+                AppMessage.Show("The rule can't run yet:\n\n• " + string.Join("\n• ", errors),
                     "Rule not complete", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
