@@ -40,7 +40,7 @@ public partial class RuleEditorWindow : Window
         RenderTextBlocks();
     }
 
-    private void PreviewGrid_SizeChanged(object sender, System.Windows.SizeChangedEventArgs e)
+    private void PreviewScrollViewer_SizeChanged(object sender, System.Windows.SizeChangedEventArgs e)
     {
         ApplyZoom();
         RenderTextBlocks();
