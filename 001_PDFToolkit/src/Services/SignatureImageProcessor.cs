@@ -188,8 +188,8 @@ namespace PDFToolkit.Services
             {
                 // keepComp is indexed by 1-based label, which is why it uses i + 1.
                 if (keepComp[i + 1]) continue;
-                var c2 = comps[i];
-                if (c2.Area < strayMinArea || IsEdge(c2, w, h)) continue;
+                var c = comps[i];
+                if (c.Area < strayMinArea || IsEdge(c, w, h)) continue;
                 keepComp[i + 1] = true;
             }
 
@@ -255,12 +255,11 @@ namespace PDFToolkit.Services
             var alpha = new byte[n];
             for (int i = 0; i < n; i++)
             {
-                float d2 = dark[i];
+                float d = dark[i];
                 // Pixels at or below the lower cut stay 0 because the array starts zeroed.
-                if (d2 <= arc) continue;
-                double t = d2 >= full ? 1 : SmoothStep((d2 - arc) / (full - arc));
-                byte a2 = (byte)Math.Round(t * 255d);
-                alpha[i] = a2;
+                if (d <= arc) continue;
+                double t = d >= full ? 1 : SmoothStep((d - arc) / (full - arc));
+                alpha[i] = (byte)Math.Round(t * 255d);
             }
             return alpha;
         }
@@ -618,8 +617,8 @@ namespace PDFToolkit.Services
             float p75 = Percentile(0.75);
             // The upper quartile minus the median, times 1.48, estimates a normal spread; the
             // result is kept between 0.02 and 90% of the level.
-            float mad = Math.Clamp(median + 3 * (p75 - median) * 1.48f, 0.02f, level * 0.9f);
-            return (level, mad);
+            float noise = Math.Clamp(median + 3 * (p75 - median) * 1.48f, 0.02f, level * 0.9f);
+            return (level, noise);
         }
 
         // === image helpers ===
