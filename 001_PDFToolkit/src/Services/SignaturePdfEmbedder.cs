@@ -64,7 +64,7 @@ namespace PDFToolkit.Services
                         // instance reuse one image XObject in the file, while equal bytes in
                         // separate arrays each get their own.
                         var imageCache = new Dictionary<byte[], PdfImageXObject>(ReferenceEqualityComparer.Instance);
-                        var sharedCanvases = new HashSet<int>();  // pages that already got their own saveState/restoreState wrap
+                        var wrappedPages = new HashSet<int>();  // pages that already got their own saveState/restoreState wrap
                         int embedded = 0;
                         var failures = new List<string>();
 
@@ -83,7 +83,7 @@ namespace PDFToolkit.Services
                                 // save/restore pair, once per page, so a
                                 // graphics state it leaves changed doesn't
                                 // affect the signatures drawn after it.
-                                if (sharedCanvases.Add(sig.PageNumber))
+                                if (wrappedPages.Add(sig.PageNumber))
                                 {
                                     // The "q" goes before and the "Q" after all existing content,
                                     // so the later signature streams start from the default
