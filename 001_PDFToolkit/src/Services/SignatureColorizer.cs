@@ -43,9 +43,9 @@ public class SignatureColorizer
         {
             // Copies whole rows including stride padding; both bitmaps share the format and size,
             // so the destination stride matches.
-            int numPixels = srcData.Stride * h;
-            var pixels = new byte[numPixels];
-            Marshal.Copy(srcData.Scan0, pixels, 0, numPixels);
+            int byteCount = srcData.Stride * h;
+            var pixels = new byte[byteCount];
+            Marshal.Copy(srcData.Scan0, pixels, 0, byteCount);
 
             for (int i = 0; i < pixels.Length; i += 4)
             {
@@ -61,7 +61,7 @@ public class SignatureColorizer
                 }
             }
 
-            Marshal.Copy(pixels, 0, dstData.Scan0, numPixels);
+            Marshal.Copy(pixels, 0, dstData.Scan0, byteCount);
         }
         finally
         {
