@@ -704,7 +704,7 @@ public partial class SignatureToolViewModel : ObservableObject, IFileDropTarget
         return item;
     }
     
-    public void CommitGeometry(String id, Double left, Double top, Double width, float rotation, SignatureActionType type)
+    public void CommitGeometry(string id, double left, double top, double width, float rotation, SignatureActionType type)
     {
         var sig = _repository.GetSignature(id);
         if (sig == null) return;
