@@ -255,10 +255,10 @@ namespace PDFToolkit.Views.Splitter
                 _cornerSx = e.HandleIndex is 2 or 4 ? 1 : -1;
                 _cornerSy = e.HandleIndex is 4 or 6 ? 1 : -1;
                 // Anchor = the diagonally opposite corner, in canvas coordinates.
-                var bottomRightOffset = new Vector(-_cornerSx * _startW / 2, -_cornerSy * _startH / 2);
+                var anchorOffset = new Vector(-_cornerSx * _startW / 2, -_cornerSy * _startH / 2);
                 // The anchor is captured once per gesture so later Resize events scale from a
                 // fixed point; recomputing it from the live control would make the box creep.
-                _anchor = Center(ctrl) + Rotate(bottomRightOffset, _startAngle);
+                _anchor = Center(ctrl) + Rotate(anchorOffset, _startAngle);
             }
 
             double aspect = _startW / _startH;
