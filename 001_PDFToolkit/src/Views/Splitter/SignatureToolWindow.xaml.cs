@@ -7,6 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using PDFToolkit.Models;
+using PDFToolkit.Services;
 using PDFToolkit.ViewModels;
 
 namespace PDFToolkit.Views.Splitter
@@ -273,7 +274,7 @@ namespace PDFToolkit.Views.Splitter
 
             // Minimum width is 16 px or 3% of the displayed page, whichever is larger; on an 800
             // px page that is 24 px.
-            double minWidth = Math.Max(16, PageW * 0.03);
+            double minWidth = Math.Max(16, PageW * SignaturePlacementController.MinSignatureSizeNorm);
             // Width is clamped between minWidth and the page width; with a negative proj (mouse
             // past the anchor) it falls to minWidth instead of flipping. Height follows from the
             // start aspect, so the ratio never changes.
