@@ -39,23 +39,23 @@ internal class TextBlockDetector : ITextExtractionStrategy
                 return;
             
             var baseline = info.GetBaseline();
-            var ascentTime = info.GetAscentLine();
-            var descentTime = info.GetDescentLine();
+            var ascentLine = info.GetAscentLine();
+            var descentLine = info.GetDescentLine();
 
             // Calculate an approximate bounding box for the text segment
             // iText BaseX/Y are coordinates in PDF space (bottom-left is 0,0)
-            float minX = Math.Min(baseline.GetStartPoint().Get(0), Math.Min(ascentTime.GetStartPoint().Get(0), descentTime.GetStartPoint().Get(0)));
-            float maxX = Math.Max(baseline.GetEndPoint().Get(0), Math.Max(ascentTime.GetEndPoint().Get(0), descentTime.GetEndPoint().Get(0)));
+            float minX = Math.Min(baseline.GetStartPoint().Get(0), Math.Min(ascentLine.GetStartPoint().Get(0), descentLine.GetStartPoint().Get(0)));
+            float maxX = Math.Max(baseline.GetEndPoint().Get(0), Math.Max(ascentLine.GetEndPoint().Get(0), descentLine.GetEndPoint().Get(0)));
             
             // Y spans all six points, so the box runs from descent to ascent even when the
             // baseline slopes.
             float minY = Math.Min(baseline.GetStartPoint().Get(1), Math.Min(baseline.GetEndPoint().Get(1), 
-                         Math.Min(ascentTime.GetStartPoint().Get(1), Math.Min(ascentTime.GetEndPoint().Get(1), 
-                         Math.Min(descentTime.GetStartPoint().Get(1), descentTime.GetEndPoint().Get(1))))));
+                         Math.Min(ascentLine.GetStartPoint().Get(1), Math.Min(ascentLine.GetEndPoint().Get(1), 
+                         Math.Min(descentLine.GetStartPoint().Get(1), descentLine.GetEndPoint().Get(1))))));
             
             float maxY = Math.Max(baseline.GetStartPoint().Get(1), Math.Max(baseline.GetEndPoint().Get(1), 
-                         Math.Max(ascentTime.GetStartPoint().Get(1), Math.Max(ascentTime.GetEndPoint().Get(1), 
-                         Math.Max(descentTime.GetStartPoint().Get(1), descentTime.GetEndPoint().Get(1))))));
+                         Math.Max(ascentLine.GetStartPoint().Get(1), Math.Max(ascentLine.GetEndPoint().Get(1), 
+                         Math.Max(descentLine.GetStartPoint().Get(1), descentLine.GetEndPoint().Get(1))))));
 
             // CenterY alone decides which line a chunk joins.
             float centerY = (minY + maxY) / 2;
