@@ -31,16 +31,16 @@ public class ArabicTextExtractor : ITextExtractionStrategy
 
         // The box spans baseline, ascent and descent start and end points, so it holds even for
         // rotated text or a descending run; X values come from index 0, Y from index 1.
-        float minX = (float)Math.Min(Math.Min(baseline.GetStartPoint().Get(0), baseline.GetEndPoint().Get(0)),
+        float minX = Math.Min(Math.Min(baseline.GetStartPoint().Get(0), baseline.GetEndPoint().Get(0)),
                      Math.Min(Math.Min(ascent.GetStartPoint().Get(0), ascent.GetEndPoint().Get(0)),
                               Math.Min(descent.GetStartPoint().Get(0), descent.GetEndPoint().Get(0))));
-        float maxX = (float)Math.Max(Math.Max(baseline.GetStartPoint().Get(0), baseline.GetEndPoint().Get(0)),
+        float maxX = Math.Max(Math.Max(baseline.GetStartPoint().Get(0), baseline.GetEndPoint().Get(0)),
                      Math.Max(Math.Max(ascent.GetStartPoint().Get(0), ascent.GetEndPoint().Get(0)),
                               Math.Max(descent.GetStartPoint().Get(0), descent.GetEndPoint().Get(0))));
-        float minY = (float)Math.Min(Math.Min(baseline.GetStartPoint().Get(1), baseline.GetEndPoint().Get(1)),
+        float minY = Math.Min(Math.Min(baseline.GetStartPoint().Get(1), baseline.GetEndPoint().Get(1)),
                      Math.Min(Math.Min(ascent.GetStartPoint().Get(1), ascent.GetEndPoint().Get(1)),
                               Math.Min(descent.GetStartPoint().Get(1), descent.GetEndPoint().Get(1))));
-        float maxY = (float)Math.Max(Math.Max(baseline.GetStartPoint().Get(1), baseline.GetEndPoint().Get(1)),
+        float maxY = Math.Max(Math.Max(baseline.GetStartPoint().Get(1), baseline.GetEndPoint().Get(1)),
                      Math.Max(Math.Max(ascent.GetStartPoint().Get(1), ascent.GetEndPoint().Get(1)),
                               Math.Max(descent.GetStartPoint().Get(1), descent.GetEndPoint().Get(1))));
 
@@ -243,16 +243,16 @@ public class ArabicTextExtractor : ITextExtractionStrategy
             var ascent    = textInfo.GetAscentLine();
             var descent   = textInfo.GetDescentLine();
 
-            float minX = (float)Math.Min(Math.Min(baseline.GetStartPoint().Get(0), baseline.GetEndPoint().Get(0)),
+            float minX = Math.Min(Math.Min(baseline.GetStartPoint().Get(0), baseline.GetEndPoint().Get(0)),
                          Math.Min(Math.Min(ascent.GetStartPoint().Get(0), ascent.GetEndPoint().Get(0)),
                                   Math.Min(descent.GetStartPoint().Get(0), descent.GetEndPoint().Get(0))));
-            float maxX = (float)Math.Max(Math.Max(baseline.GetStartPoint().Get(0), baseline.GetEndPoint().Get(0)),
+            float maxX = Math.Max(Math.Max(baseline.GetStartPoint().Get(0), baseline.GetEndPoint().Get(0)),
                          Math.Max(Math.Max(ascent.GetStartPoint().Get(0), ascent.GetEndPoint().Get(0)),
                                   Math.Max(descent.GetStartPoint().Get(0), descent.GetEndPoint().Get(0))));
-            float minY = (float)Math.Min(Math.Min(baseline.GetStartPoint().Get(1), baseline.GetEndPoint().Get(1)),
+            float minY = Math.Min(Math.Min(baseline.GetStartPoint().Get(1), baseline.GetEndPoint().Get(1)),
                          Math.Min(Math.Min(ascent.GetStartPoint().Get(1), ascent.GetEndPoint().Get(1)),
                                   Math.Min(descent.GetStartPoint().Get(1), descent.GetEndPoint().Get(1))));
-            float maxY = (float)Math.Max(Math.Max(baseline.GetStartPoint().Get(1), baseline.GetEndPoint().Get(1)),
+            float maxY = Math.Max(Math.Max(baseline.GetStartPoint().Get(1), baseline.GetEndPoint().Get(1)),
                          Math.Max(Math.Max(ascent.GetStartPoint().Get(1), ascent.GetEndPoint().Get(1)),
                                   Math.Max(descent.GetStartPoint().Get(1), descent.GetEndPoint().Get(1))));
 
