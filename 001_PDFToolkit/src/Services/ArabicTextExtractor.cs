@@ -299,8 +299,8 @@ public class ArabicTextExtractor : ITextExtractionStrategy
                 var sortedLine = isArabicLine ? line.OrderByDescending(c => c.MaxX).ToList() : line.OrderBy(c => c.MinX).ToList();
 
                 // Apply FixCharOrder before computing the adaptive threshold.
-                foreach (var cy in sortedLine)
-                    cy.Text = FixCharOrder(cy.Text, isArabicLine);
+                foreach (var chunk in sortedLine)
+                    chunk.Text = FixCharOrder(chunk.Text, isArabicLine);
 
                 // Adaptive merge distance
                 float totalWidth = 0f; int totalFixedChars = 0;
