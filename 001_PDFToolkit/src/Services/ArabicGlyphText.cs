@@ -22,7 +22,7 @@ namespace PDFToolkit.Services
 
         /// <summary>
         /// The text of one render event, glyph group by glyph group: a group of two or more
-        /// characters holding Arabic goes through <see cref="Visual"/>, any other group is kept.
+        /// characters holding Arabic goes through <see cref="VisualToLogical"/>, any other group is kept.
         /// Without per-glyph infos the event's own text is returned. Never null.
         /// </summary>
         public static string Of(TextRenderInfo info)
@@ -35,7 +35,7 @@ namespace PDFToolkit.Services
             foreach (var glyph in glyphs)
             {
                 var t = glyph.GetText() ?? string.Empty;
-                text.Append(t.Length >= 2 && t.Any(IsArabic) ? Visual(t) : t);
+                text.Append(t.Length >= 2 && t.Any(IsArabic) ? VisualToLogical(t) : t);
             }
             return text.ToString();
         }
@@ -45,7 +45,7 @@ namespace PDFToolkit.Services
         /// group always comes out as alef followed by lam, anything else is
         /// simply reversed.
         /// </summary>
-        private static string Visual(string glyph)
+        private static string VisualToLogical(string glyph)
         {
             // Matches lam+alef in either order, because the visual order of the pair differs from
             // the logical one.
