@@ -303,13 +303,13 @@ public class RuleExecutionService
             if (matches.Count > 0)
             {
                 // Use the longest match
-                var firstMatch = matches.Cast<System.Text.RegularExpressions.Match>().OrderByDescending(m => m.Value.Length).First();
+                var longestMatch = matches.OrderByDescending(m => m.Value.Length).First();
                 // When the pattern has a capture group, only group 1 is returned; otherwise the
                 // whole match is returned. The longest whole match is chosen before the group is
                 // read, so a shorter group may win over a longer one from another match.
-                var matched = firstMatch.Groups.Count > 1
-                    ? firstMatch.Groups[1].Value
-                    : firstMatch.Value;
+                var matched = longestMatch.Groups.Count > 1
+                    ? longestMatch.Groups[1].Value
+                    : longestMatch.Value;
 
                 // Normalize Arabic-Indic digits (٠١٢٣٤٥٦٧٨٩) to Latin (0-9)
                 matched = NormalizeDigits(matched);
@@ -359,8 +359,7 @@ public class RuleExecutionService
         }
 
         // Fallback: extract a number-like pattern (runs of 2 to 20 digits)
-        var matchesAllNumbers = Regex.Matches(text, @"\b\d{2,20}\b");
-        var allNumberMatches = matchesAllNumbers.Cast<System.Text.RegularExpressions.Match>().ToList();
+        var allNumberMatches = Regex.Matches(text, @"\b\d{2,20}\b").ToList();
         if (allNumberMatches.Any())
         {
             // On page 1, the split number is typically the LAST number on the page.
