@@ -707,9 +707,9 @@ namespace PDFToolkit.Services
                             if (_isCancelled) return;
                             var sp = group.Items[i];
                             var pages = Enumerable.Range(sp.StartPage, sp.EndPage - sp.StartPage + 1).ToList();
-                            var out_ = SaveDocumentIndependent(sourcePdfPath, pages, folder,
-                                                               UniqueIn(folder, sp.SuggestedFilename, i + 1), i + 1);
-                            if (out_ != null) results.Add(out_);
+                            var savedPath = SaveDocumentIndependent(sourcePdfPath, pages, folder,
+                                                                    UniqueIn(folder, sp.SuggestedFilename, i + 1), i + 1);
+                            if (savedPath != null) results.Add(savedPath);
                             progress?.Report((int)(100.0 * Interlocked.Increment(ref done) / total));
                         });
 
