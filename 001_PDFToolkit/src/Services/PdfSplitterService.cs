@@ -1195,7 +1195,7 @@ namespace PDFToolkit.Services
 
             // Placeholders are replaced case-insensitively. A null ID or employee number is
             // replaced with an empty string.
-            string fileName = (string.IsNullOrWhiteSpace(group.FilenamePattern) ? "{name} - {group}" : group.FilenamePattern)
+            string fileName = (string.IsNullOrWhiteSpace(group.FilenamePattern) ? EmployeeGroup.DefaultFilenamePattern : group.FilenamePattern)
                 .Replace("{name}", employeeName, StringComparison.OrdinalIgnoreCase)
                 .Replace("{group}", group.Name, StringComparison.OrdinalIgnoreCase)
                 .Replace("{id}", member.IdentityNumber, StringComparison.OrdinalIgnoreCase)
