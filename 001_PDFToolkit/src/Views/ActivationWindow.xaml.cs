@@ -68,7 +68,7 @@ public partial class ActivationWindow : Window
 
         for (int s = 0; s < 4; s++)
         {
-            // Segments beyond what has been typed get an empty string, and line 73 then pads them
+            // Segments beyond what has been typed get an empty string, and the lines below then pad them
             // with four placeholder dots.
             string chars = raw.Length > s * 4
                 ? raw.ToString(s * 4, Math.Min(4, raw.Length - s * 4)) : "";
